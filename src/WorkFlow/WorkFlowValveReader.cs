@@ -1,0 +1,110 @@
+using System;
+using Common;
+using Business.Protocals;
+
+namespace Business.DeviceInfors.PLC
+{
+    /// <summary>
+    /// 工作流程_阀读取者
+    /// </summary>
+    public class WorkFlowValveReader : WorkFlowBase
+    {
+        #region 静态属性
+       
+        #endregion
+
+        #region 静态事件
+        public static event EletricStateHandler EletricStateChange;
+        #endregion
+        #region 静态方法
+        
+        #endregion
+        #region 字段
+        short valveNumber;
+        byte plcAddress;
+        string portName;
+        bool state = false; //表示关闭
+        #endregion
+        #region 方法
+        private void OnValveStateChange()
+        {
+            if (EletricStateChange != null)
+            {
+                EletricStateChange(EletricDeviceType.Valve,"F" + valveNumber.ToString(), valveNumber, state, 0);
+            }
+        }
+        public bool ValveIsOpen
+        {
+            get { return this.state; }
+            private set
+            {
+                this.state = value;
+            }
+        }
+        #endregion
+        #region 构造
+        public WorkFlowValveReader(string portName, byte plcAddress)
+        {
+            this.portName = portName;
+            this.plcAddress = plcAddress;
+        }
+        #endregion
+        #region 方法
+        /// <summary>
+        /// 设置阀读取参数
+        /// </summary>
+        /// <param name="valveNumber"></param> ///
+       
+        public void SetParam(short valveNumber)
+        {
+            if (isRun)
+                return;
+            this.valveNumber = valveNumber;
+        }
+        #endregion
+
+        #region Override
+        public override WorkFlowBase Copy()
+        {
+            return new WorkFlowValveReader(this.portName, this.plcAddress);
+        }
+        public override bool SetRun()
+        {
+            try
+            {
+                this.isRun = true;
+                byte[] queryCmd = protocal.GetReadValveStateCmd(plcAddress, valveNumber);
+                if (queryCmd != null)
+                {
+                    OnFlowMessage(this, new MsgEventArgs("准备读取F#" + valveNumber + "状态,指令为[" + BitConverter.ToString(queryCmd) + "]"));
+                    byte[] response = null;
+                    Protocals.ExeResult exeResult = PortToCommand(portName, queryCmd, true, out response);
+                    if (response != null)
+                    {
+                        OnFlowMessage(this, new MsgEventArgs(exeResult.Message + ",回复指令为[" + BitConverter.ToString(response) + "]"));
+                    }
+                    else
+                    {
+                        OnFlowMessage(this, new MsgEventArgs(exeResult.Message + ",回复指令为Null"));
+                    }
+                 
+                    ValveIsOpen = exeResult.IsOpen;
+                    OnValveStateChange();
+                    this.isRun = false;
+                    return exeResult.IsSuccess;
+                }
+                else
+                {
+                    OnFlowMessage(this, new MsgEventArgs("指令初始化失败"));
+                }
+                return false;
+            }
+            catch
+            {
+                this.isRun = false;
+                return false;
+            }
+        }
+        #endregion
+    }
+}
