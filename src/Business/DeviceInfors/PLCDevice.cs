@@ -123,7 +123,7 @@ namespace Business.DeviceInfors
                     break;
                 case MeasureFlowExtral.ToStartDevMeasure:
                     CurTask = En_SystemTask.InitDevMeasure;
-                    if (state == FlowState.Begin)
+                    if (state == FlowState.Start)
                     {
                         //通知启动主设备测量
                         OnToStartMeasureDevice();
@@ -139,7 +139,7 @@ namespace Business.DeviceInfors
             {
                 rtn = "[执行完成]->" + rtn;
             }
-            else if (state == FlowState.Begin)
+            else if (state == FlowState.Start)
             {
                 rtn = "[启动执行]->" + rtn;
             }

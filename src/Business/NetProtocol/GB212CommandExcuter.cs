@@ -1812,7 +1812,7 @@ namespace Business.NetProtocol
                 {
                     if (strInfoId == "i11001")//上传系统运行日志
                     {
-                        string sql = @"Select top 1 AutoID, [Rd_ItemID],[FlowTime],[FlowContent],Item_GCode From [DeviceRunLogs], Item where [Rd_ItemID]=Item_ID {0} order by FlowTime asc";
+                        string sql = @"Select AutoID, [Rd_ItemID],[FlowTime],[FlowContent],Item_GCode From [DeviceRunLogs], Item where [Rd_ItemID]=Item_ID {0} order by FlowTime asc limit 1";
                         string strWhere = " and Item_GCode='" + strPolId.Replace("'", "''") + "' ";
                         if (dtBegin != DateTime.MinValue)
                         {
@@ -1869,7 +1869,7 @@ namespace Business.NetProtocol
 
         public string GetCP_3020_Log()
         {
-            string sql = @"Select top 1 AutoID, [Rd_ItemID],[FlowTime],[FlowContent],Item_GCode From [DeviceRunLogs], Item where [Rd_ItemID]=Item_ID and UploadFlag=0  order by FlowTime asc";
+            string sql = @"Select AutoID, [Rd_ItemID],[FlowTime],[FlowContent],Item_GCode From [DeviceRunLogs], Item where [Rd_ItemID]=Item_ID and UploadFlag=0  order by FlowTime asc limit 1";
             int autoId = -1;
             StringBuilder sb = new StringBuilder();
             System.Data.DataSet ds = DBUtility.DbHelperSQL.Query(sql);
@@ -1885,7 +1885,7 @@ namespace Business.NetProtocol
             }
             else
             {
-                sql = @"Select top 1 AutoID, [Rd_ItemID],[FlowTime],[FlowContent] From [DeviceRunLogs] where [Rd_ItemID]=0 and UploadFlag=0  order by FlowTime asc";
+                sql = @"Select AutoID, [Rd_ItemID],[FlowTime],[FlowContent] From [DeviceRunLogs] where [Rd_ItemID]=0 and UploadFlag=0  order by FlowTime asc limit 1";
                 ds = DBUtility.DbHelperSQL.Query(sql);
                 if (ds != null && ds.Tables != null && ds.Tables[0].Rows.Count > 0)
                 {

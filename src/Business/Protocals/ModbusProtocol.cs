@@ -403,5 +403,54 @@ namespace Business.Protocals
             return list_command.ToArray();
         }
         #endregion
+            #region 普通Modbus仪表不支持的操作
+
+        public string OCRDeviceRunLog(byte[] returnbytes)
+        {
+            return string.Empty;
+        }
+
+        public byte[] GetCommandForRecoveryData(EquipItem item)
+        {
+            return null;
+        }
+
+        public byte[] GetCommandForSetChannel(EquipItem item, MeasureChannelEn channel)
+        {
+            return null;
+        }
+
+        public byte[] GetCommandForSetWork(EquipItem item, State_i12001 worktype)
+        {
+            return null;
+        }
+
+        public byte[] GetCommandForSetAddRangeMeasure(EquipItem item)
+        {
+            return null;
+        }
+
+        public bool OCRRecoveryData(byte[] returnbytes, out DateTime dt, out float c0, out float c1, out float c2, out float v0, out float v1, out float rate)
+        {
+            dt = DateTime.MinValue;
+            c0 = 0;
+            c1 = 0;
+            c2 = 0;
+            v0 = 0;
+            v1 = 0;
+            rate = 0;
+            return false;
+        }
+
+        public byte[] GetCommandForDeviceRunLog(EquipItem item)
+        {
+            return null;
+        }
+
+        public byte[] GetCommandForSyncDatetime(EquipItem item)
+        {
+            return null;
+        }
+        #endregion
     }
 }

@@ -79,7 +79,7 @@ namespace Business.DeviceInfors
                     string countSql = @"SELECT [MI_ID]
 	                            ,Item_Name
 	                            ,iu_name
-                            FROM [dbo].[MonitorItem],Item,ItemUnit
+                            FROM [MonitorItem],Item,ItemUnit
                             where [MI_ItemID] = item.Item_ID and [MI_IuID]=ItemUnit.Iu_ID";
                     DataTable dt = DbHelperSQL.Query(countSql).Tables[0];
 

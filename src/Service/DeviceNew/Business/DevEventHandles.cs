@@ -82,6 +82,37 @@ namespace Business
     /// <param name="isSuccess"></param>
     public delegate void PLCTransHandler(bool isSuccess);
     /// <summary>
+    /// PLC工作状态变化（忙/闲）
+    /// </summary>
+    /// <param name="isBusy"></param>
+    public delegate void PLCWorkStateChange(bool isBusy);
+    /// <summary>
+    /// 系统时间结构（Win32 SYSTEMTIME）
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct SYSTEMTIME
+    {
+        public ushort wYear;
+        public ushort wMonth;
+        public ushort wDayOfWeek;
+        public ushort wDay;
+        public ushort wHour;
+        public ushort wMinute;
+        public ushort wSecond;
+        public ushort wMilliseconds;
+        public void FromDateTime(DateTime dt)
+        {
+            this.wYear = (ushort)dt.Year;
+            this.wMonth = (ushort)dt.Month;
+            this.wDayOfWeek = (ushort)dt.DayOfWeek;
+            this.wDay = (ushort)dt.Day;
+            this.wHour = (ushort)dt.Hour;
+            this.wMinute = (ushort)dt.Minute;
+            this.wSecond = (ushort)dt.Second;
+            this.wMilliseconds = (ushort)dt.Millisecond;
+        }
+    }
+    /// <summary>
     /// 流程状态
     /// </summary>
     public enum FlowState

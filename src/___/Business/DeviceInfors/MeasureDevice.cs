@@ -308,8 +308,8 @@ namespace Business.DeviceInfors
         /// <summary>
         /// 重新定标判断SQL
         /// </summary>
-        private string sqlForcheckRepair = @"Select top 1 Rd_Data from QualityData 
-where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2}  and ((ABS(rd_data-rd_standard)/Rd_Standard < 0.1) or Rd_Standard=0) order by Rd_DateTime desc";
+        private string sqlForcheckRepair = @"Select Rd_Data from QualityData 
+where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2}  and ((ABS(rd_data-rd_standard)/Rd_Standard < 0.1) or Rd_Standard=0) order by Rd_DateTime desc limit 1";
         /// <summary>
         /// 上次氨氮浓度(用于回收率计算)
         /// </summary>

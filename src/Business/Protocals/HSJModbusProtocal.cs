@@ -1,0 +1,6 @@
+namespace Business.Protocals
+{
+    public class HSJModbusProtocal : ModbusProtocol
+    {
+    }
+}
