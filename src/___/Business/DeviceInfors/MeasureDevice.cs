@@ -1577,7 +1577,7 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
                             float v1 = Convert.ToSingle(Configs.GetConfig("MRSourceVol", DeviceCode));
                             float rate = (nh1 - nh0) * (v0 + v1) / (c0 * v1);
 
-                            DbHelperSQL.ExecuteSql(string.Format(sqlInsertMeasureRecovery, MeasureItemID, toSaveModel.DataTime.ToString("yyyy-MM-dd HH:mm:ss"), nh0, nh1, c0, v0, v1, rate));
+                            DbHelperSQL.ExecuteSql(string.Format(sqlInsertMeasureRecovery, MeasureItemID, toSaveModel.DataTime.ToString("yyyy-MM-dd HH:mm:ss"), nh0, nh1, c0, v0, v1, rate, rate));
                         }
                         catch
                         { }
