@@ -144,13 +144,6 @@ namespace Business.Protocals
             return this.GetCommandForReadRegister(CRC16.HexStrToByte(item.Ei_addr), new byte[] { 0x11, 0x40 }, new byte[] { 0x00, 0x10 });
         }
 
-        public new byte[] GetCommandForSyncDatetime(EquipItem item)
-        {
-            DateTime dt = DateTime.Now;
-            byte[] value = new int[] { dt.Year, dt.Month, dt.Day, dt.Hour, dt.Minute, dt.Second }.SelectMany(x => new byte[] { (byte)(x >> 8), (byte)x }).ToArray();
-            return this.GetCommandForSetRegist(CRC16.HexStrToByte(item.Ei_addr), new byte[] { 0x00, 0x12 }, value);
-        }
-
         #endregion
     }
 }
