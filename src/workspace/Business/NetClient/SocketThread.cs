@@ -194,7 +194,7 @@ namespace Business.NetClient
             //只要有数据送入了SocketClient时，
             //把最后收到的字符串解析为数采仪命令
             //如果符合条件，则送入异常处理队列。
-            if (action == SocketAction.Receive && message.Result)
+            if (action == SocketAction.ReciveData && message.Result)
             {
                 string resultstring = Encoding.GetEncoding("gb2312").GetString(message.Command);
                 if (!string.IsNullOrEmpty(resultstring))
@@ -276,6 +276,8 @@ namespace Business.NetClient
                 {
                     this.thrd = new Thread(this.MainProduce);
                     thrd.Start();
+                    this.cmdThrd = new Thread(this.CommandProduce);
+                    cmdThrd.Start();
                     IsStart = true;
                 }
             }
@@ -297,6 +299,8 @@ namespace Business.NetClient
                 {
                     this.thrd.Abort();
                     this.thrd = null;
+                    this.cmdThrd.Abort();
+                    this.cmdThrd = null;
                     IsStart = false;
                 }
             }
@@ -461,6 +465,49 @@ namespace Business.NetClient
                     if (ex.Message == "正在中止线程。") //主动引发的线程已被停止异常，请向上传递
                     {
                         throw ex;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// 平台命令处理循环：回复9011，执行命令，需要时回复应答，再回复9012
+        /// </summary>
+        private void CommandProduce()
+        {
+            while (true)
+            {
+                Thread.Sleep(1000);  //1秒钟处理一次平台命令
+                List<GB212Command> cmds;
+                bool lockTaken = false;
+                try
+                {
+                    Monitor.Enter(lockPool, ref lockTaken);
+                    cmds = new List<GB212Command>(toHandleCommandPool);
+                    toHandleCommandPool.Clear();
+                }
+                finally
+                {
+                    if (lockTaken)
+                        Monitor.Exit(lockPool);
+                }
+                foreach (GB212Command cmd in cmds)
+                {
+                    try
+                    {
+                        SendCommand(cmd.GetReciveReturn());
+                        bool needResponse;
+                        GB212Command responseCommand;
+                        En_ActionResult result = new GB212CommandExcuter(cmd).ExcuteCommand(out needResponse, out responseCommand);
+                        if (needResponse)
+                        {
+                            SendCommand(responseCommand);
+                        }
+                        SendCommand(cmd.GetExeReturn(result));
+                    }
+                    catch (System.Exception ex)
+                    {
+                        OnSoctetMessage("[ExcuteCommandException]" + ex.Message);
                     }
                 }
             }
@@ -714,7 +761,7 @@ namespace Business.NetClient
             GB212CommandExcuter excuter = new GB212CommandExcuter(null);
             GB212Command cmd = CreateCommand("2011", null);
             excuter.CurCommand = cmd;
-            cmd.CP = excuter.GetCP_2011("BeginTime=" + measureTime.ToString("yyyyMMddHHmmss"));
+            cmd.CP = excuter.GetCP_2011("BeginTime=" + measureTime.ToString("yyyyMMddHHmmss") + ";EndTime=" + measureTime.ToString("yyyyMMddHHmmss"));
             if (!String.IsNullOrEmpty(cmd.CP))
             {
                 SendCommand(cmd);
@@ -731,7 +778,7 @@ namespace Business.NetClient
             try
             {
                 SocketCommand command = new SocketCommand(protocol.GetCommandProtocol(cmd));
-                command.Action = SocketAction.Send;
+                command.Action = SocketAction.WriteData;
                 bool lockTaken = false;
                 try
                 {
@@ -754,6 +801,11 @@ namespace Business.NetClient
         /// 表示线程
         /// </summary>
         private Thread thrd;
+
+        /// <summary>
+        /// 平台命令处理线程
+        /// </summary>
+        private Thread cmdThrd;
 
         /// <summary>
         /// 通讯客户端
