@@ -55,7 +55,7 @@ namespace WaterStation.Tests
         }
 
         /// <summary>
-        /// 平台依次发出命令 (CN, CP)，等到每条都有9012（或超时），返回各命令的应答：QN -> 收到的帧
+        /// 平台依次发出命令 (CN, CP)，等到最后一条的9012（命令按序执行），返回各命令收到的帧
         /// </summary>
         private static List<List<Frame>> Command(Station station, Process platform, params string[][] commands)
         {
@@ -67,7 +67,7 @@ namespace WaterStation.Tests
                 platform.StandardInput.WriteLine("QN=" + qns[i] + Head.Replace(";ST", ";CN=" + commands[i][0] + ";ST") + "CP=&&" + commands[i][1] + "&&");
             }
             platform.StandardInput.Flush();
-            Station.WaitFor(() => qns.All(q => Frames(station).Any(f => f.QN == q && f.CN == "9012")), 5000 + 500 * commands.Length);
+            Station.WaitFor(() => Frames(station).Any(f => f.QN == qns.Last() && f.CN == "9012"), 5000 + 500 * commands.Length);
             var frames = Frames(station);
             return qns.Select(q => frames.Where(f => f.QN == q).ToList()).ToList();
         }
