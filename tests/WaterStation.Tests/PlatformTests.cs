@@ -15,12 +15,10 @@ namespace WaterStation.Tests
     /// </summary>
     public class PlatformTests
     {
-        private const string Head = ";ST=32;PW=123456;MN=MN0001;Flag=5;";
-
         /// <summary>收到的一帧（替身打印的 "&lt; DATA"）</summary>
         private class Frame
         {
-            public string QN, CN, Flag, CP;
+            public string QN, CN, CP;
         }
 
         /// <summary>启动平台替身，配置上传服务器，启动站点；connect时立即连接（不等主循环的10秒）</summary>
@@ -49,7 +47,7 @@ namespace WaterStation.Tests
                 int cp = line.IndexOf("CP=&&");
                 var head = line.Substring(2, cp - 2).Split(';').Where(x => x.Contains("="))
                     .ToDictionary(x => x.Substring(0, x.IndexOf('=')), x => x.Substring(x.IndexOf('=') + 1));
-                frames.Add(new Frame { QN = head["QN"], CN = head["CN"], Flag = head["Flag"], CP = line.Substring(cp + 5, line.LastIndexOf("&&") - cp - 5) });
+                frames.Add(new Frame { QN = head["QN"], CN = head["CN"], CP = line.Substring(cp + 5, line.LastIndexOf("&&") - cp - 5) });
             }
             return frames;
         }
@@ -64,7 +62,7 @@ namespace WaterStation.Tests
             for (int i = 0; i < commands.Length; i++)
             {
                 qns.Add(qn0 + i.ToString("000"));
-                platform.StandardInput.WriteLine("QN=" + qns[i] + Head.Replace(";ST", ";CN=" + commands[i][0] + ";ST") + "CP=&&" + commands[i][1] + "&&");
+                platform.StandardInput.WriteLine("QN=" + qns[i] + ";ST=32;CN=" + commands[i][0] + ";PW=123456;MN=MN0001;Flag=5;CP=&&" + commands[i][1] + "&&");
             }
             platform.StandardInput.Flush();
             Station.WaitFor(() => Frames(station).Any(f => f.QN == qns.Last() && f.CN == "9012"), 5000 + 500 * commands.Length);
@@ -204,6 +202,8 @@ namespace WaterStation.Tests
             {
                 StoreData(station);
                 station.Sql("Insert Into DeviceRunLogs (Rd_ItemID,FlowTime,FlowContent) Values (0,'" + Hour(1) + "','系统启动')");
+                Common.SqliteConfig.SetConfig("Lng", "120.15");
+                Common.SqliteConfig.SetConfig("Lat", "30.28");
                 var platform = Open(station);
                 try
                 {
@@ -216,12 +216,13 @@ namespace WaterStation.Tests
                         new[] { "2064", "", "DataTime=" + Hour(6, "yyyyMMddHH0000") + ";w01018-WaterTime=" },
                         new[] { "3020", "PolId=w00000;InfoId=i21001", "DataTime=" + Hour(1, "yyyyMMddHH0000") + ";PolId=w00000,i21001-Info=//系统启动//" },
                         new[] { "3040", "", "RunMode=0;RtdInterval=10;RunInterval=4;SystemAlarm=0;SystemTime=" },
+                        new[] { "3041", "", ";Lng=120.15;Lat=30.28" },
                     };
                     var answers = Command(station, platform, table.Select(x => new[] { x[0], x[1] }).ToArray());
                     for (int i = 0; i < table.Length; i++)
                     {
                         string reply = Answer(answers[i], table[i][0], 1);
-                        Assert.True(reply != null && reply.StartsWith(table[i][2]), table[i][0] + ": " + reply);
+                        Assert.True(reply != null && reply.Contains(table[i][2]), table[i][0] + ": " + reply);
                     }
                     Assert.Equal("1", Single("Select UploadFlag From MeasureRecovery Where AutoID=1").ToString());
                     Assert.Equal("1", Single("Select UploadFlag From DeviceRunLogs Where AutoID=1").ToString());
