@@ -15,6 +15,8 @@ namespace Business
             system.DataSampled += (sender, e) => Console.WriteLine("[数据] 项目{0} {1} {2} {3:yyyy-MM-dd HH:mm:ss}", e.ItemID, e.Data, e.DataFlag, e.DataTime);
             system.SocketThreadMessage += message => Console.WriteLine("[上传] {0}", message);
             system.RemoteServerError += (remote, local, action, message) => Console.WriteLine("[上传错误] {0} {1} {2}", remote, action, message);
+            //开机时间，上传平台2081使用
+            Common.SqliteConfig.SetConfig("SystemLastStartTime", "RestartTime=" + DateTime.Now.ToString("yyyyMMddHHmmss"));
             system.StartSystem();
             //环境数据采集使用PLC配置中的数据读取流程
             if (GloabArgs.DataReaderFlow != null)

@@ -11,7 +11,7 @@ using Xunit;
 namespace WaterStation.Tests
 {
     /// <summary>
-    /// HJ 212 平台链路与平台命令（issue 5）：站点连到 stubs/platform.py
+    /// HJ 212 平台链路与平台命令（issue 5）：站点连到 stubs/hj212platform.py
     /// </summary>
     public class PlatformTests
     {
@@ -24,7 +24,7 @@ namespace WaterStation.Tests
         /// <summary>启动平台替身，配置上传服务器，启动站点；connect时立即连接（不等主循环的10秒）</summary>
         private static Process Open(Station station, bool connect = true)
         {
-            Process platform = station.StandIn("platform.py", "0");
+            Process platform = station.StandIn("hj212platform.py", "0");
             string port = station.Lines.First(x => x.StartsWith("ready")).Substring(6);
             station.Sql("Insert Into TB_UploadServerConfig (ServerIP,ServerPort,InUse,MNCode,MNPass) Values ('127.0.0.1'," + port + ",1,'MN0001','123456')");
             WaterStationSystem.GetInstance().StartSystem();

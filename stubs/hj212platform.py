@@ -3,7 +3,7 @@
 The station is a TCP client (SocketThread/SocketClient); TB_UploadServerConfig points it here
 (ServerIP 127.0.0.1, ServerPort = the port below).
 
-Usage: python3 stubs/platform.py PORT      (PORT 0 takes a free port)
+Usage: python3 stubs/hj212platform.py PORT      (PORT 0 takes a free port)
   prints `ready PORT` once listening on 127.0.0.1:PORT;
   every frame received is checked (##, 4-digit GBK length of DATA, HJ 212 CRC of DATA) and printed
   as `< DATA`, or `bad <frame>` when a check fails;
