@@ -39,17 +39,14 @@ namespace Business
 
         public void PushData(DisplayDataResult data)
         {
-            this.LookPool.EnterReadLock();
+            this.LookPool.EnterWriteLock();
             try
             {
-                if (this.LastDataPool.Keys.Contains(data.ItemID))
-                {
-                    this.LastDataPool[data.ItemID] = data.Copy();
-                }
+                this.LastDataPool[data.ItemID] = data.Copy();
             }
             finally
             {
-                this.LookPool.ExitReadLock();
+                this.LookPool.ExitWriteLock();
             }
         }
 
@@ -808,7 +805,16 @@ namespace Business
         /// <returns></returns>
         public bool ControlPLCToRunFlowItem(string flowitemcommand, bool isOpen)
         {
-            return false;
+            //配置项（以操作编码命名）保存流程步骤ID
+            FlowSteps step = new FlowSteps(Common.SqliteConfig.GetIntConfig(flowitemcommand));
+            if (step.AutoID == -1 || this.IsPLCBusy)
+                return false;
+            Task cmdTask = new Task(() =>
+            {
+                FlowStepControl.GetInstance().ExcuteFlowStep(step);
+            });
+            cmdTask.Start();
+            return true;
         }
 
         /// <summary>
@@ -819,7 +825,12 @@ namespace Business
         /// <returns></returns>
         public bool SetPLCFlowItemRunTime(string flowitemcommand, int value)
         {
-            return false;
+            //配置项（以参数代码命名）保存流程步骤ID，工作时间单位：秒
+            FlowSteps step = new FlowSteps(Common.SqliteConfig.GetIntConfig(flowitemcommand));
+            if (step.AutoID == -1)
+                return false;
+            step.FlowStepLasted = value;
+            return step.Save();
         }
 
         /// <summary>
@@ -1123,160 +1134,7 @@ namespace Business
                 {
                     //每20秒检查一次调度任务
                     LastaskTimeRunTime = 0;
-                    Task keepAliveTask = new Task(()=>
-                        {
-                            //如果配置了自动循环调度任务
-                            if ((DateTime.Now - LastPLCRunTime).TotalMinutes > 45 && this.RunInterval > 0)
-                            {
-                                //检查是否0分0秒
-                                if (DateTime.Now.Minute == 0)
-                                {
-                                    if (DateTime.Now.Hour % this.RunInterval == 0 && this.SystemRunMode == En_RunMode.周期运行 && !this.PLCSystem.IsBusy)
-                                    {
-                                        LastPLCRunTime = DateTime.Now;
-                                        string inforStr = string.Empty;
-                                        this.StartPLCToDo(GloabArgs.CycledMesureFlow, ref inforStr);
-                                        return;
-                                    }
-                                }
-                                if (this.SystemRunMode == En_RunMode.定时运行 && !this.PLCSystem.IsBusy)
-                                {
-                                    if (DateTime.Now.Minute == 0)
-                                    {
-                                        LastPLCRunTime = DateTime.Now;
-                                        string inforStr = string.Empty;
-                                        this.StartPLCToDo(GloabArgs.CycledMesureFlow, ref inforStr);
-                                        return;
-                                    }
-                                }
-                                if (this.SystemRunMode == En_RunMode.周期运行)
-                                {
-                                    if ((DateTime.Now - LastDevRunTime).TotalMinutes > 20)
-                                    {
-                                        var measPlan = this.GetCurrentPlan();
-                                        string inforStr = string.Empty;
-                                        if (measPlan != null)
-                                        {
-                                            LastDevRunTime = DateTime.Now;
-                                            if (measPlan.MeasureChannel == MeasureChannelEn.MD_COD)
-                                            {
-                                                var StartDevlist = this.Lst_MeasureDevice.Where(x => x.DeviceType == En_DeviceType.多参数数采仪 || x.DeviceType == En_DeviceType.过程仪器).ToList();
-                                                for (int i = 0; i < StartDevlist.Count; i++)
-                                                {
-                                                    if (measPlan.MeaEleIDS.IndexOf(StartDevlist[i].MeasureItemID + ",") == -1)
-                                                    {
-                                                        StartDevlist.RemoveAt(i);
-                                                        i--;
-                                                    }
-                                                }
-                                                //启动水质采样测定流程
-                                                StartDeviceToDo(StartDevlist,"计划任务",Common.State_i12001.COD采样,DBUtility.ActionToDoEn.工作测量,DBUtility.OrderFromEn.测量任务指令);
-                                            }
-                                            else if (measPlan.MeasureChannel == MeasureChannelEn.MD_ZLX)
-                                            {
-                                                var StartDevlist = this.Lst_MeasureDevice.Where(x => x.DeviceType == En_DeviceType.多参数数采仪 || x.DeviceType == En_DeviceType.过程仪器).ToList();
-                                                for (int i = 0; i < StartDevlist.Count; i++)
-                                                {
-                                                    if (measPlan.MeaEleIDS.IndexOf(StartDevlist[i].MeasureItemID + ",") == -1)
-                                                    {
-                                                        StartDevlist.RemoveAt(i);
-                                                        i--;
-                                                    }
-                                                }
-                                                StartDeviceToDo(StartDevlist, "计划任务", Common.State_i12001.总磷采样, DBUtility.ActionToDoEn.工作测量, DBUtility.OrderFromEn.测量任务指令);
-                                            }
-                                            else if (measPlan.MeasureChannel == MeasureChannelEn.MD_YL)
-                                            {
-                                                var StartDevlist = this.Lst_MeasureDevice.Where(x => x.DeviceType == En_DeviceType.多参数数采仪 || x.DeviceType == En_DeviceType.过程仪器).ToList();
-                                                for (int i = 0; i < StartDevlist.Count; i++)
-                                                {
-                                                    if (measPlan.MeaEleIDS.IndexOf(StartDevlist[i].MeasureItemID + ",") == -1)
-                                                    {
-                                                        StartDevlist.RemoveAt(i);
-                                                        i--;
-                                                    }
-                                                }
-                                                StartDeviceToDo(StartDevlist, "计划任务", Common.State_i12001.氨氮采样, DBUtility.ActionToDoEn.工作测量, DBUtility.OrderFromEn.测量任务指令);
-                                            }
-                                            else if (measPlan.MeasureChannel == MeasureChannelEn.MD_ZD)
-                                            {
-                                                var StartDevlist = this.Lst_MeasureDevice.Where(x => x.DeviceType == En_DeviceType.多参数数采仪 || x.DeviceType == En_DeviceType.过程仪器).ToList();
-                                                for (int i = 0; i < StartDevlist.Count; i++)
-                                                {
-                                                    if (measPlan.MeaEleIDS.IndexOf(StartDevlist[i].MeasureItemID + ",") == -1)
-                                                    {
-                                                        StartDevlist.RemoveAt(i);
-                                                        i--;
-                                                    }
-                                                }
-                                                StartDeviceToDo(StartDevlist, "计划任务", Common.State_i12001.总氮采样, DBUtility.ActionToDoEn.工作测量, DBUtility.OrderFromEn.测量任务指令);
-                                            }
-                                            else if (measPlan.MeasureChannel == MeasureChannelEn.MD_ZFX)
-                                            {
-                                                var StartDevlist = this.Lst_MeasureDevice.Where(x => x.DeviceType == En_DeviceType.多参数数采仪 || x.DeviceType == En_DeviceType.过程仪器).ToList();
-                                                for (int i = 0; i < StartDevlist.Count; i++)
-                                                {
-                                                    if (measPlan.MeaEleIDS.IndexOf(StartDevlist[i].MeasureItemID + ",") == -1)
-                                                    {
-                                                        StartDevlist.RemoveAt(i);
-                                                        i--;
-                                                    }
-                                                }
-                                                StartDeviceToDo(StartDevlist, "计划任务", Common.State_i12001.重金属采样, DBUtility.ActionToDoEn.工作测量, DBUtility.OrderFromEn.测量任务指令);
-                                            }
-                                        }
-                                    }
-
-                                    if ((DateTime.Now - LastPLCRunTime).TotalMinutes > 10)
-                                    {
-                                        if (DateTime.Now.Minute == 0 && !this.PLCSystem.IsBusy)
-                                        {
-                                            LastPLCRunTime = DateTime.Now;
-                                            string inforStr = string.Empty;
-                                            this.StartPLCToDo(GloabArgs.UnCycledMesureFlow, ref inforStr);
-                                        }
-                                    }
-                                    if (!this.PLCSystem.IsBusy)
-                                    {
-                                        int spanDayClean = Common.SqliteConfig.GetIntConfig("TimedCleanFlowSpanDay");
-                                        if (spanDayClean > 0)
-                                        {
-                                            if (DateTime.Now.ToString("HH:mm") == Common.SqliteConfig.GetConfig("CleanFlowTimedHour"))
-                                            {
-                                                int dayofyearoflast = Common.SqliteConfig.GetIntConfig("TimedCleanFlowSpanDay");
-                                                if (DateTime.Now.DayOfYear - dayofyearoflast < Common.SqliteConfig.GetIntConfig("TimedCleanFlowSpanDay") && DateTime.Now.DayOfYear - dayofyearoflast >= 0)
-                                                {
-                                                }
-                                                else
-                                                {
-                                                    Common.SqliteConfig.SetConfig("TimedCleanFlowSpanDay", DateTime.Now.DayOfYear.ToString());
-                                                    string inforStr = string.Empty;
-                                                    this.StartPLCToDo(GloabArgs.TimedCleanFlow, ref inforStr);
-                                                }
-                                            }
-                                        }
-
-                                        int spanTimedAlgaeRemovalFlowDay = Common.SqliteConfig.GetIntConfig("TimedAlgaeRemovalFlowSpanDay");
-                                        if (spanTimedAlgaeRemovalFlowDay > 0)
-                                        {
-                                            if (DateTime.Now.ToString("HH:mm") == Common.SqliteConfig.GetConfig("AlgaeRemovalFlowTimedHour"))
-                                            {
-                                                int dayofyearoflast = Common.SqliteConfig.GetIntConfig("TimedAlgaeRemovalFlowSpanDay");
-                                                if (DateTime.Now.DayOfYear - dayofyearoflast < Common.SqliteConfig.GetIntConfig("TimedAlgaeRemovalFlowSpanDay") && DateTime.Now.DayOfYear - dayofyearoflast >= 0)
-                                                {
-                                                }
-                                                else
-                                                {
-                                                    Common.SqliteConfig.SetConfig("TimedAlgaeRemovalFlowSpanDay", DateTime.Now.DayOfYear.ToString());
-                                                    string inforStr = string.Empty;
-                                                    this.StartPLCToDo(GloabArgs.TimedAlgaeRemovalFlow, ref inforStr);
-                                                }
-                                            }
-                                        }
-                                    }
-                                }
-                            }
-                        });
+                    Task keepAliveTask = new Task(() => this.CheckTasks(DateTime.Now, ref LastPLCRunTime, ref LastDevRunTime));
                     keepAliveTask.Start();
                 }
                 #endregion
@@ -1330,6 +1188,165 @@ namespace Business
                 LastaskTimeRunTime++;
 
                 Thread.Sleep(500);
+            }
+        }
+
+        /// <summary>
+        /// 检查调度任务：测量计划、周期/整点流程、定期清洗/除藻流程
+        /// </summary>
+        /// <param name="now">检查时间</param>
+        private void CheckTasks(DateTime now, ref DateTime LastPLCRunTime, ref DateTime LastDevRunTime)
+        {
+            //如果配置了自动循环调度任务
+            if ((now - LastPLCRunTime).TotalMinutes > 45 && this.RunInterval > 0)
+            {
+                //检查是否0分0秒
+                if (now.Minute == 0)
+                {
+                    if (now.Hour % this.RunInterval == 0 && this.SystemRunMode == En_RunMode.周期运行 && !this.PLCSystem.IsBusy)
+                    {
+                        LastPLCRunTime = now;
+                        string inforStr = string.Empty;
+                        this.StartPLCToDo(GloabArgs.CycledMesureFlow, ref inforStr);
+                        return;
+                    }
+                }
+                if (this.SystemRunMode == En_RunMode.定时运行 && !this.PLCSystem.IsBusy)
+                {
+                    if (now.Minute == 0)
+                    {
+                        LastPLCRunTime = now;
+                        string inforStr = string.Empty;
+                        this.StartPLCToDo(GloabArgs.CycledMesureFlow, ref inforStr);
+                        return;
+                    }
+                }
+                if (this.SystemRunMode == En_RunMode.周期运行)
+                {
+                    if ((now - LastDevRunTime).TotalMinutes > 20)
+                    {
+                        var measPlan = this.GetCurrentPlan();
+                        string inforStr = string.Empty;
+                        if (measPlan != null)
+                        {
+                            LastDevRunTime = now;
+                            if (measPlan.MeasureChannel == MeasureChannelEn.MD_COD)
+                            {
+                                var StartDevlist = this.Lst_MeasureDevice.Where(x => x.DeviceType == En_DeviceType.多参数数采仪 || x.DeviceType == En_DeviceType.过程仪器).ToList();
+                                for (int i = 0; i < StartDevlist.Count; i++)
+                                {
+                                    if (measPlan.MeaEleIDS.IndexOf(StartDevlist[i].MeasureItemID + ",") == -1)
+                                    {
+                                        StartDevlist.RemoveAt(i);
+                                        i--;
+                                    }
+                                }
+                                //启动水质采样测定流程
+                                StartDeviceToDo(StartDevlist,"计划任务",Common.State_i12001.COD采样,DBUtility.ActionToDoEn.工作测量,DBUtility.OrderFromEn.测量任务指令);
+                            }
+                            else if (measPlan.MeasureChannel == MeasureChannelEn.MD_ZLX)
+                            {
+                                var StartDevlist = this.Lst_MeasureDevice.Where(x => x.DeviceType == En_DeviceType.多参数数采仪 || x.DeviceType == En_DeviceType.过程仪器).ToList();
+                                for (int i = 0; i < StartDevlist.Count; i++)
+                                {
+                                    if (measPlan.MeaEleIDS.IndexOf(StartDevlist[i].MeasureItemID + ",") == -1)
+                                    {
+                                        StartDevlist.RemoveAt(i);
+                                        i--;
+                                    }
+                                }
+                                StartDeviceToDo(StartDevlist, "计划任务", Common.State_i12001.总磷采样, DBUtility.ActionToDoEn.工作测量, DBUtility.OrderFromEn.测量任务指令);
+                            }
+                            else if (measPlan.MeasureChannel == MeasureChannelEn.MD_YL)
+                            {
+                                var StartDevlist = this.Lst_MeasureDevice.Where(x => x.DeviceType == En_DeviceType.多参数数采仪 || x.DeviceType == En_DeviceType.过程仪器).ToList();
+                                for (int i = 0; i < StartDevlist.Count; i++)
+                                {
+                                    if (measPlan.MeaEleIDS.IndexOf(StartDevlist[i].MeasureItemID + ",") == -1)
+                                    {
+                                        StartDevlist.RemoveAt(i);
+                                        i--;
+                                    }
+                                }
+                                StartDeviceToDo(StartDevlist, "计划任务", Common.State_i12001.氨氮采样, DBUtility.ActionToDoEn.工作测量, DBUtility.OrderFromEn.测量任务指令);
+                            }
+                            else if (measPlan.MeasureChannel == MeasureChannelEn.MD_ZD)
+                            {
+                                var StartDevlist = this.Lst_MeasureDevice.Where(x => x.DeviceType == En_DeviceType.多参数数采仪 || x.DeviceType == En_DeviceType.过程仪器).ToList();
+                                for (int i = 0; i < StartDevlist.Count; i++)
+                                {
+                                    if (measPlan.MeaEleIDS.IndexOf(StartDevlist[i].MeasureItemID + ",") == -1)
+                                    {
+                                        StartDevlist.RemoveAt(i);
+                                        i--;
+                                    }
+                                }
+                                StartDeviceToDo(StartDevlist, "计划任务", Common.State_i12001.总氮采样, DBUtility.ActionToDoEn.工作测量, DBUtility.OrderFromEn.测量任务指令);
+                            }
+                            else if (measPlan.MeasureChannel == MeasureChannelEn.MD_ZFX)
+                            {
+                                var StartDevlist = this.Lst_MeasureDevice.Where(x => x.DeviceType == En_DeviceType.多参数数采仪 || x.DeviceType == En_DeviceType.过程仪器).ToList();
+                                for (int i = 0; i < StartDevlist.Count; i++)
+                                {
+                                    if (measPlan.MeaEleIDS.IndexOf(StartDevlist[i].MeasureItemID + ",") == -1)
+                                    {
+                                        StartDevlist.RemoveAt(i);
+                                        i--;
+                                    }
+                                }
+                                StartDeviceToDo(StartDevlist, "计划任务", Common.State_i12001.重金属采样, DBUtility.ActionToDoEn.工作测量, DBUtility.OrderFromEn.测量任务指令);
+                            }
+                        }
+                    }
+
+                    if ((now - LastPLCRunTime).TotalMinutes > 10)
+                    {
+                        if (now.Minute == 0 && !this.PLCSystem.IsBusy)
+                        {
+                            LastPLCRunTime = now;
+                            string inforStr = string.Empty;
+                            this.StartPLCToDo(GloabArgs.UnCycledMesureFlow, ref inforStr);
+                        }
+                    }
+                    if (!this.PLCSystem.IsBusy)
+                    {
+                        int spanDayClean = Common.SqliteConfig.GetIntConfig("TimedCleanFlowSpanDay");
+                        if (spanDayClean > 0)
+                        {
+                            if (now.ToString("HH:mm") == Common.SqliteConfig.GetConfig("CleanFlowTimedHour"))
+                            {
+                                int dayofyearoflast = Common.SqliteConfig.GetIntConfig("TimedCleanFlowLastDay");
+                                if (now.DayOfYear - dayofyearoflast < Common.SqliteConfig.GetIntConfig("TimedCleanFlowSpanDay") && now.DayOfYear - dayofyearoflast >= 0)
+                                {
+                                }
+                                else
+                                {
+                                    Common.SqliteConfig.SetConfig("TimedCleanFlowLastDay", now.DayOfYear.ToString());
+                                    string inforStr = string.Empty;
+                                    this.StartPLCToDo(GloabArgs.TimedCleanFlow, ref inforStr);
+                                }
+                            }
+                        }
+
+                        int spanTimedAlgaeRemovalFlowDay = Common.SqliteConfig.GetIntConfig("TimedAlgaeRemovalFlowSpanDay");
+                        if (spanTimedAlgaeRemovalFlowDay > 0)
+                        {
+                            if (now.ToString("HH:mm") == Common.SqliteConfig.GetConfig("AlgaeRemovalFlowTimedHour"))
+                            {
+                                int dayofyearoflast = Common.SqliteConfig.GetIntConfig("TimedAlgaeRemovalFlowLastDay");
+                                if (now.DayOfYear - dayofyearoflast < Common.SqliteConfig.GetIntConfig("TimedAlgaeRemovalFlowSpanDay") && now.DayOfYear - dayofyearoflast >= 0)
+                                {
+                                }
+                                else
+                                {
+                                    Common.SqliteConfig.SetConfig("TimedAlgaeRemovalFlowLastDay", now.DayOfYear.ToString());
+                                    string inforStr = string.Empty;
+                                    this.StartPLCToDo(GloabArgs.TimedAlgaeRemovalFlow, ref inforStr);
+                                }
+                            }
+                        }
+                    }
+                }
             }
         }
 

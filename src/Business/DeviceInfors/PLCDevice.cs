@@ -15,6 +15,14 @@ namespace Business.DeviceInfors
         /// 设备运转状态改变
         /// </summary>
         public event PLCWorkStateChange WorkStateChanged;
+        private void OnWorkStateChanged(bool isBusy)
+        {
+            PLCWorkStateChange handler = WorkStateChanged;
+            if (handler != null)
+            {
+                handler(isBusy);
+            }
+        }
 
         /// <summary>
         /// 准备启动测试主设备时
@@ -44,6 +52,10 @@ namespace Business.DeviceInfors
         private object LockCurState = new object();
         private En_SystemTask _CurTask = En_SystemTask.NoAction;
         /// <summary>
+        /// 维护模式
+        /// </summary>
+        private bool isDebug = false;
+        /// <summary>
         /// 当前设备工作状态
         /// </summary>
         public En_SystemTask CurTask
@@ -52,7 +64,7 @@ namespace Business.DeviceInfors
             {
                 lock (LockCurState)
                 {
-                    return _CurTask;
+                    return isDebug ? En_SystemTask.系统维护 : _CurTask;
                 }
             }
             set
@@ -207,6 +219,7 @@ namespace Business.DeviceInfors
                         this.CurFlow.SetRun();
 
                         this.CurFlow = null;
+                        OnWorkStateChanged(false);
                     }
                     this.CurTask = En_SystemTask.NoAction;
                     Thread.Sleep(50);
@@ -242,6 +255,7 @@ namespace Business.DeviceInfors
             CurGuid = Guid.NewGuid();
             InsertChangeLog("PLC流程【" + toSetFlow.FlowName + "】启动运行");
             this.CurFlow = toSetFlow;
+            OnWorkStateChanged(true);
             return true;
 
 
@@ -261,6 +275,7 @@ namespace Business.DeviceInfors
                 thrd = null;
                 //释放当前CurFlow
                 CurFlow = null;
+                OnWorkStateChanged(false);
 
                 InsertChangeLog("PLC流程手动中止");
                 CurGuid = Guid.Empty;
@@ -305,7 +320,10 @@ namespace Business.DeviceInfors
 
         internal void SetDebugState(bool isDebug)
         {
-            
+            lock (LockCurState)
+            {
+                this.isDebug = isDebug;
+            }
         }
     }
 }

@@ -325,9 +325,9 @@ namespace Business.DeviceInfors.PLC
                     {
                         ErrorMsg = step.FlowStepEnd.ToString();
                         ErrorCnt = step.FlowStepLasted;
+                        isOk = true;
                     }
                     #endregion
-                    isOk = true;
                 }
                 #endregion
                 

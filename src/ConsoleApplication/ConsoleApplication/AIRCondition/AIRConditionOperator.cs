@@ -311,7 +311,7 @@ namespace Business.Protocals
             UInt16 szmmHex = (UInt16)(temper * 100);
 
             //求得数据区
-            string data = ByteArrayToHexString(BitConverter.GetBytes(szmmHex).Reverse().ToArray());
+            string data = ByteArrayToHexString(BitConverter.GetBytes(szmmHex).Reverse().ToArray()).Replace(" ", "");
             data = ((int)conditionParams).ToString() + data;
 
             //拼接命令
@@ -395,7 +395,7 @@ namespace Business.Protocals
                 checkResult.WarningMessage = "RTN显示执行错误";
                 return checkResult;
             }
-            if (SumCheck(content.Substring(0, content.Length - 4)) != content.Substring(content.Length - 5, 4))
+            if (SumCheck(content.Substring(0, content.Length - 4)) != content.Substring(content.Length - 4, 4))
             {
                 checkResult.WarningMessage = "CHKSUM不正确";
                 return checkResult;
