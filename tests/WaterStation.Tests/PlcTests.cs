@@ -245,10 +245,11 @@ namespace WaterStation.Tests
                 WaterStationSystem system = Start(station);
                 try
                 {
+                    //每个写指令发送3次，等第3次后再发下一个
                     Assert.True(system.ControlPLCDevice(2, true, true));
-                    Assert.True(Station.WaitFor(() => station.Lines.Contains("plc coil 6 on")));
+                    Assert.True(Station.WaitFor(() => station.Lines.FindAll(l => l == "plc coil 6 on").Count == 3));
                     Assert.True(system.ControlPLCDevice(2, true, false));
-                    Assert.True(Station.WaitFor(() => station.Lines.Contains("plc coil 8 on")));
+                    Assert.True(Station.WaitFor(() => station.Lines.FindAll(l => l == "plc coil 8 on").Count == 3));
                     Assert.True(system.ControlPLCDevice(2, false, true));
                     Assert.True(Station.WaitFor(() => station.Lines.Contains("plc coil 6 off")));
                     Assert.Equal(new[] { "plc coil 6 on", "plc coil 8 on", "plc coil 6 off" }, Did(station, "plc coil"));
