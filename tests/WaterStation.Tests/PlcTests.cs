@@ -99,8 +99,9 @@ namespace WaterStation.Tests
                 station.StandIn("environ.py", inst + "=" + Json(station, "inst.json", "{\"5\": {}, \"6\": {}}"));
                 station.Sql("Insert Into EquipProtocol(Ep_ID,Ep_Code) Values(1,'MODBUS-RTU(LiHe)')");
                 station.Sql("Insert Into Item(Item_ID,Item_Name,Item_GCode) Values(1,'化学需氧量','w01018'),(2,'氨氮','w21003')");
-                station.Sql("Insert Into Equipment(Eq_ID,Eq_Name,Eq_ProtocolID,Eq_Remark,Eq_ComName) Values(1,'COD仪',1,'过程仪器','" + inst + "'),(2,'氨氮仪',1,'过程仪器','" + inst + "')");
-                station.Sql("Insert Into EquipItem(Ei_EqID,Ei_ItemID,Ei_addr,Ei_RegisterUp,Ei_RegisterLength) Values(1,1,'05','0000','2'),(2,2,'06','0000','2')");
+                station.Sql("Insert Into Equipment(Eq_ID,Eq_Name,Eq_ProtocolID,Eq_Remark,Eq_ComName) Values(1,'氨氮仪',1,'过程仪器','" + inst + "'),(2,'COD仪',1,'过程仪器','" + inst + "')");
+                //计划外的仪器排在前面：若未按计划筛选，它先被启动
+                station.Sql("Insert Into EquipItem(Ei_EqID,Ei_ItemID,Ei_addr,Ei_RegisterUp,Ei_RegisterLength) Values(1,2,'06','0000','2'),(2,1,'05','0000','2')");
                 station.Sql("Insert Into MeasurePlan(StartHour,MeasureChannel,MeaItems) Values(" + DateTime.Now.Hour + ",'MD_COD','1,')");
                 SqliteConfig.SetConfig("CleanFlowTimedHour", "10:30");
                 SqliteConfig.SetConfig("TimedCleanFlowSpanDay", "2");
