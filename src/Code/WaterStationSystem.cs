@@ -1115,83 +1115,6 @@ namespace Business
         }
 
         /// <summary>
-        /// 主线程任务执行
-        /// </summary>
-        private void MainProduce()
-        {
-            //PLC调度参数初始化
-            DateTime LastPLCRunTime = DateTime.MinValue;
-            //测量仪器调度初始化
-            DateTime LastDevRunTime = DateTime.MinValue;
-
-            DateTime HandleGCTime = DateTime.MinValue;
-
-            int LastaskTimeRunTime = 0;
-            while (true)
-            {
-                #region 调度维护设备进行电源点的循环检查监测
-                if (LastaskTimeRunTime > 40 && this.PLCSystem != null && this.PLCSystem.CurTask != Common.En_SystemTask.系统维护)
-                {
-                    //每20秒检查一次调度任务
-                    LastaskTimeRunTime = 0;
-                    Task keepAliveTask = new Task(() => this.CheckTasks(DateTime.Now, ref LastPLCRunTime, ref LastDevRunTime));
-                    keepAliveTask.Start();
-                }
-                #endregion
-
-                if ((DateTime.Now - HandleGCTime).TotalMinutes > 10)
-                {
-                    GC.Collect();
-                    HandleGCTime = DateTime.Now;
-                }
-
-                #region 监视是否已经触发了采样
-                if (this.LastStartSampler != DateTime.MinValue && DateTime.Now > this.LastStartSampler)
-                {
-                    try
-                    {
-                        //判断是否触发采水器采水水样留存
-                        int totalMinutes = Convert.ToInt32(Common.SqliteConfig.GetConfig("SamleCheckMinute"));
-                        if ((DateTime.Now - this.LastStartSampler).TotalMinutes > totalMinutes)
-                        {
-                            DataSet overLimit = DBUtility.DbHelperSQL.Query("Select Rd_ItemID,Item_Name,Rd_Data,ItemMinValue,ItemMaxValue from realtimedata, item where rd_datetime = '" + this.LastStartSampler.ToString("yyyy-MM-dd HH:00:00") + "' and item_id = rd_itemid");
-                            bool hasOutLimit = false;
-                            StringBuilder strb = new StringBuilder();
-                            string formatOverInfor = "[{0}]测量结果{1}超标,设定标准为({2}～{3})。";
-                            if (overLimit != null && overLimit.Tables.Count == 1 && overLimit.Tables[0].Rows.Count > 0)
-                            {
-                                double resultvalue = -1;
-                                double a = -1;
-                                double b = -1;
-                                for (int i = 0; i < overLimit.Tables[0].Rows.Count; i++)
-                                {
-                                    resultvalue = Convert.ToDouble(overLimit.Tables[0].Rows[i]["Rd_Data"]);
-                                    a = Convert.ToDouble(overLimit.Tables[0].Rows[i]["ItemMinValue"]);
-                                    b = Convert.ToDouble(overLimit.Tables[0].Rows[i]["ItemMaxValue"]);
-                                    if ((a != -1 && a > resultvalue) || (b != -1 && b < resultvalue))
-                                    {
-                                        hasOutLimit = true;
-                                        strb.Append(string.Format(formatOverInfor, overLimit.Tables[0].Rows[i]["Item_Name"].ToString(), resultvalue.ToString("F2"), a, b));
-                                    }
-                                }
-                            }
-                            if (hasOutLimit)
-                            {
-                                Business.DeviceInfors.WaterSamplerDevice.GetInstance().TaskToSampleOrOut(true);
-                            }
-                            this.LastStartSampler = DateTime.MinValue;
-                        }
-                    }
-                    catch { }
-                }
-                #endregion
-                LastaskTimeRunTime++;
-
-                Thread.Sleep(500);
-            }
-        }
-
-        /// <summary>
         /// 检查调度任务：测量计划、周期/整点流程、定期清洗/除藻流程
         /// </summary>
         /// <param name="now">检查时间</param>
@@ -1347,6 +1270,83 @@ namespace Business
                         }
                     }
                 }
+            }
+        }
+
+        /// <summary>
+        /// 主线程任务执行
+        /// </summary>
+        private void MainProduce()
+        {
+            //PLC调度参数初始化
+            DateTime LastPLCRunTime = DateTime.MinValue;
+            //测量仪器调度初始化
+            DateTime LastDevRunTime = DateTime.MinValue;
+
+            DateTime HandleGCTime = DateTime.MinValue;
+
+            int LastaskTimeRunTime = 0;
+            while (true)
+            {
+                #region 调度维护设备进行电源点的循环检查监测
+                if (LastaskTimeRunTime > 40 && this.PLCSystem != null && this.PLCSystem.CurTask != Common.En_SystemTask.系统维护)
+                {
+                    //每20秒检查一次调度任务
+                    LastaskTimeRunTime = 0;
+                    Task keepAliveTask = new Task(() => this.CheckTasks(DateTime.Now, ref LastPLCRunTime, ref LastDevRunTime));
+                    keepAliveTask.Start();
+                }
+                #endregion
+
+                if ((DateTime.Now - HandleGCTime).TotalMinutes > 10)
+                {
+                    GC.Collect();
+                    HandleGCTime = DateTime.Now;
+                }
+
+                #region 监视是否已经触发了采样
+                if (this.LastStartSampler != DateTime.MinValue && DateTime.Now > this.LastStartSampler)
+                {
+                    try
+                    {
+                        //判断是否触发采水器采水水样留存
+                        int totalMinutes = Convert.ToInt32(Common.SqliteConfig.GetConfig("SamleCheckMinute"));
+                        if ((DateTime.Now - this.LastStartSampler).TotalMinutes > totalMinutes)
+                        {
+                            DataSet overLimit = DBUtility.DbHelperSQL.Query("Select Rd_ItemID,Item_Name,Rd_Data,ItemMinValue,ItemMaxValue from realtimedata, item where rd_datetime = '" + this.LastStartSampler.ToString("yyyy-MM-dd HH:00:00") + "' and item_id = rd_itemid");
+                            bool hasOutLimit = false;
+                            StringBuilder strb = new StringBuilder();
+                            string formatOverInfor = "[{0}]测量结果{1}超标,设定标准为({2}～{3})。";
+                            if (overLimit != null && overLimit.Tables.Count == 1 && overLimit.Tables[0].Rows.Count > 0)
+                            {
+                                double resultvalue = -1;
+                                double a = -1;
+                                double b = -1;
+                                for (int i = 0; i < overLimit.Tables[0].Rows.Count; i++)
+                                {
+                                    resultvalue = Convert.ToDouble(overLimit.Tables[0].Rows[i]["Rd_Data"]);
+                                    a = Convert.ToDouble(overLimit.Tables[0].Rows[i]["ItemMinValue"]);
+                                    b = Convert.ToDouble(overLimit.Tables[0].Rows[i]["ItemMaxValue"]);
+                                    if ((a != -1 && a > resultvalue) || (b != -1 && b < resultvalue))
+                                    {
+                                        hasOutLimit = true;
+                                        strb.Append(string.Format(formatOverInfor, overLimit.Tables[0].Rows[i]["Item_Name"].ToString(), resultvalue.ToString("F2"), a, b));
+                                    }
+                                }
+                            }
+                            if (hasOutLimit)
+                            {
+                                Business.DeviceInfors.WaterSamplerDevice.GetInstance().TaskToSampleOrOut(true);
+                            }
+                            this.LastStartSampler = DateTime.MinValue;
+                        }
+                    }
+                    catch { }
+                }
+                #endregion
+                LastaskTimeRunTime++;
+
+                Thread.Sleep(500);
             }
         }
 
