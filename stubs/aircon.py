@@ -1,12 +1,13 @@
 """Stand-in for the cabinet air conditioner on the port the setting AIRConditionPort names (address AIRConditionAdr):
 the ASCII frames of AIRConditionOperator, `~ VER ADR CID1 CID2 LENGTH INFO CHKSUM \\r` (YD/T 1363 style).
 
-The request CHKSUM is checked (two's complement of the ASCII sum, 4 hex digits); replies carry RTN, the standard
-LENGTH (LCHKSUM + 12-bit length) and the standard CHKSUM. RTN 00 = done, 02 = bad CHKSUM, 04 = unknown CID2,
-06 = invalid INFO. The switches (CID2 45: device 1x, cooling 2x, heating 3x; x=0 on, F off) and the set temperatures
-(CID2 49: parameter code + 4 hex of degrees x 100) are kept in memory; run state (CID2 43) is device, inside fan
-(runs with the device), outside fan (runs with cooling) and heating. Analog values (CID2 42) and alarms (CID2 44) come
-from the JSON map, re-read on each request: {"analog": [inside, supply air, volts, amps], "alarms": [7 flags]}.
+The request CHKSUM (two's complement of the ASCII sum, 4 hex digits) and LENGTH (LCHKSUM + 12-bit length) are
+checked; replies carry RTN, the standard LENGTH and the standard CHKSUM. RTN 00 = done, 02 = bad CHKSUM,
+03 = bad LENGTH, 04 = unknown CID2, 06 = invalid INFO. The switches (CID2 45: device 1x, cooling 2x, heating 3x;
+x=0 on, F off) and the set temperatures (CID2 49: parameter code + 4 hex of degrees x 100) are kept in memory;
+run state (CID2 43) is device, inside fan (runs with the device), outside fan (runs with cooling) and heating.
+Analog values (CID2 42) and alarms (CID2 44) come from the JSON map, re-read on each request:
+{"analog": [inside, supply air, volts, amps], "alarms": [7 flags]}.
 Prints what it did: "aircon device off", "aircon set 80 = 28.00".
 
 usage: python3 aircon.py LINK=ADR[:MAP.json]
@@ -45,6 +46,8 @@ def aircon(adr, path):
         cid1, cid2, info = c[4:6], c[6:8], c[12:-4]
         if checksum(c[:-4]) != c[-4:]:
             return reply(cid1, "02")
+        if c[8:12] != length(info):
+            return reply(cid1, "03")
         data = load_json(path) if path else {}
         if cid2 == "43":
             flags = [state["device"], state["device"], state["cooling"], state["heating"]]

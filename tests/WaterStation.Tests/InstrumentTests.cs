@@ -225,10 +225,28 @@ namespace WaterStation.Tests
                 Assert.True(Sent(s, "01 06 00 19 02 01 98 ad"));
                 Assert.True(Sent(s, "01 06 00 21 00 01 18 00"));
                 Assert.True(Sent(s, "02 06 00 21 00 0a"));
-                // 加标体积：写3个寄存器（0x006E，2.5 按CDAB）
-                Assert.True(Sent(s, "03 10 00 00 00 03 06 00 6e 00 00 40 20"));
-                Assert.True(Station.WaitFor(() => s.Lines.Count(l => l.StartsWith("hsj > 03 10 00 00 00 03 06")) == 3, 5000));
+                // 加标体积：写3个寄存器（0x006E，2.5 按CDAB），发往仪器地址
+                Assert.True(Sent(s, "02 10 00 00 00 03 06 00 6e 00 00 40 20"));
+                Assert.True(Station.WaitFor(() => s.Lines.Count(l => l.StartsWith("hsj > 02 10 00 00 00 03 06")) == 3, 5000));
                 Settle();
+            }
+        }
+
+        /// <summary>HSJ-II 数据帧过短时校验返回错误；计划项目按完整ID匹配（13不含3）</summary>
+        [Fact]
+        public void ShortFrameAndPlanItemIds()
+        {
+            using (var s = new Station())
+            {
+                Assert.False(new Business.Protocals.HSJProtocol().CheckResponse(Encoding.ASCII.GetBytes(">010002401020304" + "1N\r")));
+
+                Instrument(s, 3, "MODBUS-RTU(HSJ)", "Ouman", s.File("none"), "1", "w01003");
+                s.Sql("Insert into MeasurePlan(StartHour,MeasureChannel,MeaItems) values (10,'Zero','13,'),(11,'Zero','3,13,')");
+                var dev = Devices(Load()).Single();
+                MethodInfo check = typeof(MeasureDevice).GetMethod("CheckIsPlanHour", BindingFlags.NonPublic | BindingFlags.Instance);
+                Func<int, bool> planned = hour => (bool)check.Invoke(dev, new object[] { QulityDataType.ZeroAuto, DateTime.Today.AddHours(hour).AddMinutes(5), null });
+                Assert.False(planned(10));
+                Assert.True(planned(11));
             }
         }
 

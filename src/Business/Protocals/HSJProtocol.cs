@@ -236,6 +236,11 @@ namespace Business.Protocals
             #region 检查标识位
             if (recvData[3] == 0x30)
             {
+                //长度需包含测试时间、全部监测数据及协议尾
+                if (recvData.Length < 17 + itemCount * 4)
+                {
+                    return "协议长度不正确";
+                }
                 //测试时间(6,10)
                 //检查格式为10位数字
                 if (!CheckDate(recvData.Substring(6, 10)))

@@ -106,7 +106,7 @@ namespace Business.Protocals
         {
             //对length取后3个十六进制数(后12位二进制数)
             //对数据长度求和
-            byte[] sources = BitConverter.GetBytes(length).Reverse().Skip(1).Take(3).ToArray();
+            byte[] sources = new byte[] { (byte)(length >> 8 & 0x0F), (byte)(length >> 4 & 0x0F), (byte)(length & 0x0F) };
             UInt16 sum = 0;
             foreach (byte b in sources)
             {
@@ -116,15 +116,16 @@ namespace Business.Protocals
             //对求得的和求模数16
             sum %= 16;
 
-            //取反加1
-            byte LENCHKSUM = (byte)(~BitConverter.GetBytes(sum)[0] + 1);
+            //取反加1（4位）
+            byte LENCHKSUM = (byte)((~BitConverter.GetBytes(sum)[0] + 1) & 0x0F);
 
             //将校验码连接到length字段开始
             List<byte> list = new List<byte>();
             list.Add(LENCHKSUM);
             list.AddRange(sources);
 
-            return ByteArrayToHexString(list.ToArray()).Replace(" ", "");
+            //每个值为一个十六进制数
+            return string.Concat(list.Select(b => b.ToString("X")));
         }
 
 

@@ -1103,7 +1103,7 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
                 }
 
                 bool r = false;
-                object o = DBUtility.DbHelperSQL.GetSingle("Select Count(*) From MeasurePlan Where MeaItems like '%" + this.MeasureItemID + ",%'  and StartHour = " + hour);
+                object o = DBUtility.DbHelperSQL.GetSingle("Select Count(*) From MeasurePlan Where (MeaItems like '" + this.MeasureItemID + ",%' or MeaItems like '%," + this.MeasureItemID + ",%')  and StartHour = " + hour);
                 r = Convert.ToInt32(o) == 1;
                 if (r)
                 {
@@ -1825,7 +1825,7 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
                             float fval = System.Convert.ToSingle(Configs.GetConfig("MRSourceVol", DeviceCode));
                             byte[] bc1 = BitConverter.GetBytes(fval).Reverse().ToArray();
                             byte[] setbuff = new byte[] { 0x00, 0x6e, bc1[2], bc1[3], bc1[0], bc1[1] };
-                            byte addr = (byte)equipitem.Ei_ProtocalVersion;
+                            byte addr = CRC16.HexStrToByte(equipitem.Ei_addr);
                             bool bRet = false;
                             for (int i = 0; i < 3; i++)
                             {

@@ -67,7 +67,8 @@ namespace Business.DeviceInfors
             {
                 lock (LockObj)
                 {
-                    return _AllStateInfor;
+                    //返回副本：遍历时不受其他线程加入缓存的影响
+                    return new List<DeviceStateInfor>(_AllStateInfor);
                 }
             }
         }
@@ -88,14 +89,17 @@ namespace Business.DeviceInfors
                     infor.IsSync = (SyncState)Convert.ToInt32(ds.Tables[0].Rows[i]["IsSync"]);
                     infor.CanSetAble = Convert.ToInt32(ds.Tables[0].Rows[i]["CanSetAble"]) == 1;
                     infor.Extend = ds.Tables[0].Rows[i]["Extend"].ToString();
-                    _AllStateInfor.Add(infor);
+                    lock (LockObj)
+                    {
+                        _AllStateInfor.Add(infor);
+                    }
                 }
             }
         }
 
         public static DeviceStateInfor GetDeviceStateByCode(string deviceCode, string stateCode)
         {
-            DeviceStateInfor infor = _AllStateInfor.SingleOrDefault(x => x.DeviceCode == deviceCode && x.StateCode == stateCode);
+            DeviceStateInfor infor = AllDeviceState.SingleOrDefault(x => x.DeviceCode == deviceCode && x.StateCode == stateCode);
             return infor;
         }
 
@@ -104,7 +108,7 @@ namespace Business.DeviceInfors
             try
             {
                 string deviceCode = DbHelperSQL.GetSingle("Select Item_GCode From Item Where Item_ID=" + itemID).ToString();
-                DeviceStateInfor infor = _AllStateInfor.SingleOrDefault(x => x.DeviceCode == deviceCode && x.StateCode == stateCode);
+                DeviceStateInfor infor = AllDeviceState.SingleOrDefault(x => x.DeviceCode == deviceCode && x.StateCode == stateCode);
                 return infor;
             }
             catch
@@ -115,7 +119,7 @@ namespace Business.DeviceInfors
 
         public static List<DeviceStateInfor> GetAllStateByDeviceCode(string deviceCode)
         {
-            List<DeviceStateInfor> returnList = _AllStateInfor.Where(x => x.DeviceCode == deviceCode).ToList();
+            List<DeviceStateInfor> returnList = AllDeviceState.Where(x => x.DeviceCode == deviceCode).ToList();
             return returnList;
         }
         
@@ -124,7 +128,7 @@ namespace Business.DeviceInfors
             try
             {
                 string deviceCode = DbHelperSQL.GetSingle("Select Item_GCode From Item Where Item_ID=" + itemID).ToString();
-                List<DeviceStateInfor> returnList = _AllStateInfor.Where(x => x.DeviceCode == deviceCode).ToList();
+                List<DeviceStateInfor> returnList = AllDeviceState.Where(x => x.DeviceCode == deviceCode).ToList();
                 return returnList;
             }
             catch
@@ -134,7 +138,10 @@ namespace Business.DeviceInfors
         }
         public void AddToCache()
         {
-            DeviceStateInfor._AllStateInfor.Add(this);
+            lock (LockObj)
+            {
+                DeviceStateInfor._AllStateInfor.Add(this);
+            }
         }
 
 
