@@ -717,6 +717,16 @@ namespace Business
             {
                 if (!this._hasInit)
                     this.InitSystem();
+                if (!this._hasInit)
+                {
+                    this.OnSystemRunMessages(this, new MsgEventArgs("系统还未进行初始化，不能启动运行"));
+                    return;
+                }
+                if (this._isStart)
+                {
+                    this.OnSystemRunMessages(this, new MsgEventArgs("系统已经启动运行，不能重复启动"));
+                    return;
+                }
                 this.Devs_Lock.EnterReadLock();
                 foreach (var dev in this.Lst_MeasureDevice)
                 {
@@ -724,10 +734,6 @@ namespace Business
                 }
                 this.Devs_Lock.ExitReadLock();
 
-                if (!this._hasInit)
-                    this.OnSystemRunMessages(this, new MsgEventArgs("系统还未进行初始化，不能启动运行"));
-                if (this._isStart)
-                    this.OnSystemRunMessages(this, new MsgEventArgs("系统已经启动运行，不能重复启动"));
                 this.thrd = new Thread(new ThreadStart(MainProduce));
                 this.thrd.Start();
                 foreach (var sock in this.socketThrdList)
@@ -1158,7 +1164,7 @@ namespace Business
                                 var StartDevlist = this.Lst_MeasureDevice.Where(x => x.DeviceType == En_DeviceType.多参数数采仪 || x.DeviceType == En_DeviceType.过程仪器).ToList();
                                 for (int i = 0; i < StartDevlist.Count; i++)
                                 {
-                                    if (measPlan.MeaEleIDS.IndexOf(StartDevlist[i].MeasureItemID + ",") == -1)
+                                    if (("," + measPlan.MeaEleIDS).IndexOf("," + StartDevlist[i].MeasureItemID + ",") == -1)
                                     {
                                         StartDevlist.RemoveAt(i);
                                         i--;
@@ -1172,7 +1178,7 @@ namespace Business
                                 var StartDevlist = this.Lst_MeasureDevice.Where(x => x.DeviceType == En_DeviceType.多参数数采仪 || x.DeviceType == En_DeviceType.过程仪器).ToList();
                                 for (int i = 0; i < StartDevlist.Count; i++)
                                 {
-                                    if (measPlan.MeaEleIDS.IndexOf(StartDevlist[i].MeasureItemID + ",") == -1)
+                                    if (("," + measPlan.MeaEleIDS).IndexOf("," + StartDevlist[i].MeasureItemID + ",") == -1)
                                     {
                                         StartDevlist.RemoveAt(i);
                                         i--;
@@ -1185,7 +1191,7 @@ namespace Business
                                 var StartDevlist = this.Lst_MeasureDevice.Where(x => x.DeviceType == En_DeviceType.多参数数采仪 || x.DeviceType == En_DeviceType.过程仪器).ToList();
                                 for (int i = 0; i < StartDevlist.Count; i++)
                                 {
-                                    if (measPlan.MeaEleIDS.IndexOf(StartDevlist[i].MeasureItemID + ",") == -1)
+                                    if (("," + measPlan.MeaEleIDS).IndexOf("," + StartDevlist[i].MeasureItemID + ",") == -1)
                                     {
                                         StartDevlist.RemoveAt(i);
                                         i--;
@@ -1198,7 +1204,7 @@ namespace Business
                                 var StartDevlist = this.Lst_MeasureDevice.Where(x => x.DeviceType == En_DeviceType.多参数数采仪 || x.DeviceType == En_DeviceType.过程仪器).ToList();
                                 for (int i = 0; i < StartDevlist.Count; i++)
                                 {
-                                    if (measPlan.MeaEleIDS.IndexOf(StartDevlist[i].MeasureItemID + ",") == -1)
+                                    if (("," + measPlan.MeaEleIDS).IndexOf("," + StartDevlist[i].MeasureItemID + ",") == -1)
                                     {
                                         StartDevlist.RemoveAt(i);
                                         i--;
@@ -1211,7 +1217,7 @@ namespace Business
                                 var StartDevlist = this.Lst_MeasureDevice.Where(x => x.DeviceType == En_DeviceType.多参数数采仪 || x.DeviceType == En_DeviceType.过程仪器).ToList();
                                 for (int i = 0; i < StartDevlist.Count; i++)
                                 {
-                                    if (measPlan.MeaEleIDS.IndexOf(StartDevlist[i].MeasureItemID + ",") == -1)
+                                    if (("," + measPlan.MeaEleIDS).IndexOf("," + StartDevlist[i].MeasureItemID + ",") == -1)
                                     {
                                         StartDevlist.RemoveAt(i);
                                         i--;

@@ -89,7 +89,11 @@ namespace Business.DeviceInfors.PLC
                     }
                   
                     SignalIsOpen = exeResult.IsOpen;
-                    OnSignalStateChange();
+                    //读取失败时不发布状态
+                    if (exeResult.IsSuccess)
+                    {
+                        OnSignalStateChange();
+                    }
                     this.isRun = false;
                     return exeResult.IsSuccess;
                 }

@@ -89,7 +89,11 @@ namespace Business.DeviceInfors.PLC
                     }
                  
                     ValveIsOpen = exeResult.IsOpen;
-                    OnValveStateChange();
+                    //读取失败时不发布状态
+                    if (exeResult.IsSuccess)
+                    {
+                        OnValveStateChange();
+                    }
                     this.isRun = false;
                     return exeResult.IsSuccess;
                 }

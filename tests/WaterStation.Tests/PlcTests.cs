@@ -100,9 +100,9 @@ namespace WaterStation.Tests
                 station.Sql("Insert Into EquipProtocol(Ep_ID,Ep_Code) Values(1,'MODBUS-RTU(LiHe)')");
                 station.Sql("Insert Into Item(Item_ID,Item_Name,Item_GCode) Values(1,'化学需氧量','w01018'),(2,'氨氮','w21003')");
                 station.Sql("Insert Into Equipment(Eq_ID,Eq_Name,Eq_ProtocolID,Eq_Remark,Eq_ComName) Values(1,'氨氮仪',1,'过程仪器','" + inst + "'),(2,'COD仪',1,'过程仪器','" + inst + "')");
-                //计划外的仪器排在前面：若未按计划筛选，它先被启动
+                //计划外的仪器排在前面：若未按计划筛选，它先被启动；计划中的12不含2
                 station.Sql("Insert Into EquipItem(Ei_EqID,Ei_ItemID,Ei_addr,Ei_RegisterUp,Ei_RegisterLength) Values(1,2,'06','0000','2'),(2,1,'05','0000','2')");
-                station.Sql("Insert Into MeasurePlan(StartHour,MeasureChannel,MeaItems) Values(" + DateTime.Now.Hour + ",'MD_COD','1,')");
+                station.Sql("Insert Into MeasurePlan(StartHour,MeasureChannel,MeaItems) Values(" + DateTime.Now.Hour + ",'MD_COD','1,12,')");
                 SqliteConfig.SetConfig("CleanFlowTimedHour", "10:30");
                 SqliteConfig.SetConfig("TimedCleanFlowSpanDay", "2");
 
@@ -226,6 +226,15 @@ namespace WaterStation.Tests
                     Assert.True(Station.WaitFor(() => !system.IsPLCBusy && Logged("PLC流程手动中止"), 3000));
                     lock (states) Assert.Equal(new[] { true, false }, states);
                     Assert.DoesNotContain("plc coil 2 off", station.Lines);
+                    Assert.True(((Thread)typeof(PLCDevice).GetField("thrd", Hidden).GetValue(system.PLCSystem)).IsBackground);
+
+                    //流程执行抛出异常：释放流程，PLC空闲
+                    MeasureFlowStepHandler fail = (name, index, extral, state) => { throw new InvalidOperationException(name); };
+                    WorkFlowPLCFlowSetMeasure.FlowStateChange += fail;
+                    Assert.True(system.StartPLCToDo(GloabArgs.CycledMesureFlow, ref msg));
+                    Assert.True(Station.WaitFor(() => { lock (states) return states.Count == 4; }, 3000));
+                    lock (states) Assert.Equal(new[] { true, false, true, false }, states);
+                    Assert.False(system.IsPLCBusy);
                 }
                 finally
                 {
@@ -285,6 +294,21 @@ namespace WaterStation.Tests
                     Assert.False(states["F7"]);
                     Assert.True(states["S4"]);
                     Assert.False(states["S5"]);
+
+                    //读取失败（串口打不开）：不发布状态
+                    int published = 0;
+                    EletricStateHandler count = (type, name, index, isOn, value) => Interlocked.Increment(ref published);
+                    WorkFlowValveReader.EletricStateChange += count;
+                    WorkFlowSignalReader.EletricStateChange += count;
+                    var valve = new WorkFlowValveReader(station.File("none"), 1);
+                    var signal = new WorkFlowSignalReader(station.File("none"), 1);
+                    valve.SetParam(6);
+                    signal.SetParam(4);
+                    Assert.False(valve.SetRun());
+                    Assert.False(signal.SetRun());
+                    WorkFlowValveReader.EletricStateChange -= count;
+                    WorkFlowSignalReader.EletricStateChange -= count;
+                    Assert.Equal(0, published);
                 }
                 finally
                 {

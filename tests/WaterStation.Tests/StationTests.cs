@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
@@ -42,6 +43,12 @@ namespace WaterStation.Tests
                     Assert.Contains(messages, m => m.Contains("【总磷仪】通讯协议配置错误"));
                     Assert.True(((Thread)Field(system, "thrd")).IsAlive);
                     Assert.True(Business.NetClient.SocketThread.GetInstance(1).IsStart);
+
+                    //再次启动：提示后返回，不另起主线程
+                    object thrd = Field(system, "thrd");
+                    system.StartSystem();
+                    Assert.Contains("系统已经启动运行，不能重复启动", messages);
+                    Assert.Same(thrd, Field(system, "thrd"));
                 }
                 finally
                 {
@@ -85,6 +92,9 @@ namespace WaterStation.Tests
                 var leaf = new FlowSteps { FlowStepName = "开阀1", FlowStepType = FlowType.Leaf, FlowStepBord = FlowBoardType.FlowPathBord, FlowStepStart = "1", FlowStepLasted = 3, FlowStepEnd = "1" };
                 Assert.True(parent.Save());
                 Assert.True(leaf.Save());
+                //再次保存新增的步骤是修改
+                Assert.True(parent.Save());
+                Assert.Equal(2L, Convert.ToInt64(DBUtility.DbHelperSQL.GetSingle("Select count(*) From SystemFlowConfigs")));
                 parent = new FlowSteps(1);
                 leaf = new FlowSteps(2);
                 Assert.Equal("上水", parent.FlowStepName);

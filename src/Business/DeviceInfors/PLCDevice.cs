@@ -90,6 +90,7 @@ namespace Business.DeviceInfors
 
                 WorkFlowPLCFlowSetMeasure.FlowStateChange += new MeasureFlowStepHandler(AutoMesureFlow_FlowStateChange);
                 thrd = new Thread(MainProduce);
+                thrd.IsBackground = true;
                 thrd.Start();
             }
             catch
@@ -225,8 +226,18 @@ namespace Business.DeviceInfors
                     Thread.Sleep(50);
 
                 }
+                catch (ThreadAbortException)
+                {
+                    //手动中止：由ToStopPLCMeasureFlow释放当前流程
+                }
                 catch
                 {
+                    //流程执行异常：释放当前流程，不再重复执行
+                    if (this.CurFlow != null)
+                    {
+                        this.CurFlow = null;
+                        OnWorkStateChanged(false);
+                    }
                 }
             }
         }
@@ -282,6 +293,7 @@ namespace Business.DeviceInfors
 
                 //重启线程
                 thrd = new Thread(MainProduce);
+                thrd.IsBackground = true;
                 thrd.Start();
 
                 this.CurTask = En_SystemTask.NoAction;

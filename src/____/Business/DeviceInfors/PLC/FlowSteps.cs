@@ -107,7 +107,15 @@ namespace Business.DeviceInfors.PLC
                 // 新增
                 sqlCmd = "Insert into SystemFlowConfigs(FlowName,FlowType,FlowBord,FlowStart,FlowLasted,FlowEnd,FlowStepLeaves) values" +
                     " ('" + EscapeSql(this.FlowStepName) + "','" + (int)this.FlowStepType + "','" + (int)this.FlowStepBord + "','" + EscapeSql(this.FlowStepStart) +
-                    "','" + this.FlowStepLasted + "','" + EscapeSql(this.FlowStepEnd) + "','" + EscapeSql(this.FlowStepLeaves) + "')";
+                    "','" + this.FlowStepLasted + "','" + EscapeSql(this.FlowStepEnd) + "','" + EscapeSql(this.FlowStepLeaves) + "');Select last_insert_rowid();";
+                // 记录新增的ID，再次保存时修改该记录
+                DataTable dt = FlowConfigs.GetDataFromConfigs(sqlCmd);
+                if (dt == null || dt.Rows.Count != 1)
+                {
+                    return false;
+                }
+                this.AutoID = Convert.ToInt32(dt.Rows[0][0]);
+                return true;
             }
             else
             {

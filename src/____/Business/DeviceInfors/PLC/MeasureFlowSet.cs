@@ -69,46 +69,27 @@ namespace Business.DeviceInfors.PLC
         /// <param name="toLoadSetID"></param>
         public void Init(int toLoadSetID)
         {
+            // 加载和统计都在锁内，查询不会看到加载一半的流程集合
             lock (LockForMeasureFlow)
             {
                 this._MeasureFlow.Clear();
-            }
-            this.MeasureFlowCnt = 0;// 置为0
+                this.MeasureFlowCnt = 0;// 置为0
 
-            DataTable dtLinks = FlowConfigs.GetDataFromConfigs("Select FlowStepTags.AutoID From FlowStepTags,SystemFlowConfigs Where FlowStepTags.FlowStepID = SystemFlowConfigs.AutoID and ExpectSecs='" + toLoadSetID + "' ORDER BY MeasureOrderIndex");
-            if (dtLinks != null && dtLinks.Rows.Count > 0)
-            {
-                int lastNodeID = -1;
-                for (int i = 0; i < dtLinks.Rows.Count; i++)
+                DataTable dtLinks = FlowConfigs.GetDataFromConfigs("Select FlowStepTags.AutoID From FlowStepTags,SystemFlowConfigs Where FlowStepTags.FlowStepID = SystemFlowConfigs.AutoID and ExpectSecs='" + toLoadSetID + "' ORDER BY MeasureOrderIndex");
+                if (dtLinks != null && dtLinks.Rows.Count > 0)
                 {
-                    lastNodeID = Convert.ToInt32(dtLinks.Rows[i][0]);
-                    MeasureFlowItem item = new MeasureFlowItem(lastNodeID);
-                    this.MeasureFlow.Add(item);
+                    int lastNodeID = -1;
+                    for (int i = 0; i < dtLinks.Rows.Count; i++)
+                    {
+                        lastNodeID = Convert.ToInt32(dtLinks.Rows[i][0]);
+                        MeasureFlowItem item = new MeasureFlowItem(lastNodeID);
+                        this.MeasureFlow.Add(item);
+                    }
                 }
-            }
-            // 统计同时段的检测项目
-            var list = (from x in this.MeasureFlow where x.IsMeasureFlow select x).Where(x => x.RelyOnConfig == "").OrderBy(x => x.MeasureOrderIndex).ToList();
+                // 统计同时段的检测项目
+                var list = (from x in this.MeasureFlow where x.IsMeasureFlow select x).Where(x => x.RelyOnConfig == "").OrderBy(x => x.MeasureOrderIndex).ToList();
             
-            for (int i = 0; i < list.Count; i++)
-            {
-                if (list[i].Channel != "All")
-                {
-                    i = i + list.Where(x => x.MeasureOrderIndex == list[i].MeasureOrderIndex).Count() - 1;
-                    this.MeasureFlowCnt += 1;
-                }
-                else
-                {
-                    this.MeasureFlowCnt += 1;
-                }
-            }
-
-            list = (from x in this.MeasureFlow where x.IsMeasureFlow select x).Where(x => x.RelyOnConfig != "").OrderBy(x => x.MeasureOrderIndex).ToList();
-
-            string filter = string.Empty;
-            for (int i = 0; i < list.Count; i++)
-            {
-                filter = list[i].RelyOnConfig;
-                if (!string.IsNullOrEmpty(filter))
+                for (int i = 0; i < list.Count; i++)
                 {
                     if (list[i].Channel != "All")
                     {
@@ -118,6 +99,26 @@ namespace Business.DeviceInfors.PLC
                     else
                     {
                         this.MeasureFlowCnt += 1;
+                    }
+                }
+
+                list = (from x in this.MeasureFlow where x.IsMeasureFlow select x).Where(x => x.RelyOnConfig != "").OrderBy(x => x.MeasureOrderIndex).ToList();
+
+                string filter = string.Empty;
+                for (int i = 0; i < list.Count; i++)
+                {
+                    filter = list[i].RelyOnConfig;
+                    if (!string.IsNullOrEmpty(filter))
+                    {
+                        if (list[i].Channel != "All")
+                        {
+                            i = i + list.Where(x => x.MeasureOrderIndex == list[i].MeasureOrderIndex).Count() - 1;
+                            this.MeasureFlowCnt += 1;
+                        }
+                        else
+                        {
+                            this.MeasureFlowCnt += 1;
+                        }
                     }
                 }
             }
@@ -130,14 +131,18 @@ namespace Business.DeviceInfors.PLC
         /// <returns>下一个检测步骤的序号集合</returns>
         public MeasureFlowItem[] GetNextMeasureFlow(int curOrderIndex)
         {
-            // 获取下个联调点
-            if (this.MeasureFlow.Where(x => x.IsMeasureFlow).Where(x => x.MeasureOrderIndex > curOrderIndex).Count() > 0)
+            // 查询期间流程集合不被重新加载
+            lock (LockForMeasureFlow)
             {
-                int nextOrderIndex = this.MeasureFlow.Where(x => x.IsMeasureFlow).Where(x => x.MeasureOrderIndex > curOrderIndex).Min(x => x.MeasureOrderIndex);
-                return this.MeasureFlow.Where(x => x.IsMeasureFlow).Where(x => x.MeasureOrderIndex == nextOrderIndex).ToArray();
-            }
+                // 获取下个联调点
+                if (this.MeasureFlow.Where(x => x.IsMeasureFlow).Where(x => x.MeasureOrderIndex > curOrderIndex).Count() > 0)
+                {
+                    int nextOrderIndex = this.MeasureFlow.Where(x => x.IsMeasureFlow).Where(x => x.MeasureOrderIndex > curOrderIndex).Min(x => x.MeasureOrderIndex);
+                    return this.MeasureFlow.Where(x => x.IsMeasureFlow).Where(x => x.MeasureOrderIndex == nextOrderIndex).ToArray();
+                }
 
-            return null;
+                return null;
+            }
         }
 
         /// <summary>
@@ -147,18 +152,22 @@ namespace Business.DeviceInfors.PLC
         /// <returns>下一个恢复步骤的序号集合</returns>
         public MeasureFlowItem[] GetNextRecoveryMeasureFlow(int curOrderIndex)
         {
-            if (curOrderIndex < 19)// 恢复步骤从20开始
+            // 查询期间流程集合不被重新加载
+            lock (LockForMeasureFlow)
             {
-                curOrderIndex = 19;
-            }
-            // 获取下个恢复点
-            if (this.MeasureFlow.Where(x => x.IsMeasureFlow).Where(x => x.MeasureOrderIndex > curOrderIndex).Count() > 0)
-            {
-                int nextOrderIndex = this.MeasureFlow.Where(x => x.IsMeasureFlow).Where(x => x.MeasureOrderIndex > curOrderIndex).Min(x => x.MeasureOrderIndex);
-                return this.MeasureFlow.Where(x => x.IsMeasureFlow).Where(x => x.MeasureOrderIndex == nextOrderIndex).ToArray();
-            }
+                if (curOrderIndex < 19)// 恢复步骤从20开始
+                {
+                    curOrderIndex = 19;
+                }
+                // 获取下个恢复点
+                if (this.MeasureFlow.Where(x => x.IsMeasureFlow).Where(x => x.MeasureOrderIndex > curOrderIndex).Count() > 0)
+                {
+                    int nextOrderIndex = this.MeasureFlow.Where(x => x.IsMeasureFlow).Where(x => x.MeasureOrderIndex > curOrderIndex).Min(x => x.MeasureOrderIndex);
+                    return this.MeasureFlow.Where(x => x.IsMeasureFlow).Where(x => x.MeasureOrderIndex == nextOrderIndex).ToArray();
+                }
 
-            return null;
+                return null;
+            }
         }
 
         /// <summary>
@@ -169,14 +178,18 @@ namespace Business.DeviceInfors.PLC
         /// <returns>下一个步骤的序号集合</returns>
         public MeasureFlowItem[] GetNextFlow(int curOrderIndex, string filter)
         {
-            // 获取下个联调点
-            if (this.MeasureFlow.Where(x => x.IsMeasureFlow || x.RelyOnConfig == filter).Where(x => x.MeasureOrderIndex > curOrderIndex).Count() > 0)
+            // 查询期间流程集合不被重新加载
+            lock (LockForMeasureFlow)
             {
-                int nextOrderIndex = this.MeasureFlow.Where(x => x.IsMeasureFlow || x.RelyOnConfig == filter).Where(x => x.MeasureOrderIndex > curOrderIndex).Min(x => x.MeasureOrderIndex);
-                return this.MeasureFlow.Where(x => x.IsMeasureFlow || x.RelyOnConfig == filter).Where(x => x.MeasureOrderIndex == nextOrderIndex).ToArray();
-            }
+                // 获取下个联调点
+                if (this.MeasureFlow.Where(x => x.IsMeasureFlow || x.RelyOnConfig == filter).Where(x => x.MeasureOrderIndex > curOrderIndex).Count() > 0)
+                {
+                    int nextOrderIndex = this.MeasureFlow.Where(x => x.IsMeasureFlow || x.RelyOnConfig == filter).Where(x => x.MeasureOrderIndex > curOrderIndex).Min(x => x.MeasureOrderIndex);
+                    return this.MeasureFlow.Where(x => x.IsMeasureFlow || x.RelyOnConfig == filter).Where(x => x.MeasureOrderIndex == nextOrderIndex).ToArray();
+                }
 
-            return null;
+                return null;
+            }
         }
 
 
