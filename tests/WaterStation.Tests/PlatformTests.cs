@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using Business;
 using Business.NetClient;
 using DBUtility;
@@ -279,6 +283,35 @@ namespace WaterStation.Tests
                 {
                     Close();
                 }
+            }
+        }
+
+        /// <summary>
+        /// 作业19：发送出错后重新连接；旧连接随后关闭，新连接照常收到平台数据
+        /// </summary>
+        [Fact]
+        public void ReconnectAfterSendErrorKeepsTheNewConnection()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                var client = new SocketClient();
+                var received = new List<string>();
+                client.ServerRevicedDataOver += (remote, local, action, sc) => { lock (received) received.Add(Encoding.ASCII.GetString(sc.Command)); };
+                client.ConnectServer((IPEndPoint)listener.LocalEndpoint);
+                TcpClient first = listener.AcceptTcpClient();
+                client.ToSendData((byte[])null);
+                TcpClient second = listener.AcceptTcpClient();
+                first.Close();
+                Thread.Sleep(500);
+                second.GetStream().Write(Encoding.ASCII.GetBytes("##0000"), 0, 6);
+                Assert.True(Station.WaitFor(() => { lock (received) return received.Contains("##0000"); }, 3000));
+                Assert.False(listener.Pending());
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
 

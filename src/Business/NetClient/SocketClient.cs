@@ -69,6 +69,11 @@ namespace Business.NetClient
             remoteEndPoint = endPoint;
             try
             {
+                //关闭被替换的Socket，不留下旧连接
+                if (client != null)
+                {
+                    client.Close();
+                }
                 client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 if (!IsConnected)
                 {
@@ -169,7 +174,8 @@ namespace Business.NetClient
             try
             {
                 bufferRecive = new byte[4092];
-                client.BeginReceive(bufferRecive, 0, bufferRecive.Length, SocketFlags.None, RecivedOver, bufferRecive);
+                Socket socket = client;
+                client.BeginReceive(bufferRecive, 0, bufferRecive.Length, SocketFlags.None, ar => RecivedOver(socket, ar), bufferRecive);
             }
             catch (ObjectDisposedException ex)
             {
@@ -194,12 +200,13 @@ namespace Business.NetClient
         /// <summary>
         /// 读数据结束
         /// </summary>
+        /// <param name="socket">开始读数据的Socket</param>
         /// <param name="ar"></param>
-        void RecivedOver(IAsyncResult ar)
+        void RecivedOver(Socket socket, IAsyncResult ar)
         {
             try
             {
-                int length = client.EndReceive(ar);
+                int length = socket.EndReceive(ar);
 
                 byte[] datas = null;
                 if (ar.AsyncState is byte[])
@@ -207,8 +214,13 @@ namespace Business.NetClient
                     datas = ar.AsyncState as byte[];
                     datas = datas.Take(length).ToArray();
                 }
+                //重新连接后旧Socket上读到的数据照常处理，关闭旧Socket，不影响当前连接
+                if (socket != client)
+                {
+                    socket.Close();
+                }
                 //远程Socket已经终止
-                if (length == 0)
+                else if (length == 0)
                 {
                     DisConnectServer();
                 }
@@ -225,6 +237,12 @@ namespace Business.NetClient
             }
             catch (Exception ex)
             {
+                //旧Socket读数据出错，不影响当前连接
+                if (socket != client)
+                {
+                    socket.Close();
+                    return;
+                }
                 if (ServerReviceDataError != null)
                 {
                     ServerReviceDataError(remoteEndPoint, LocalEndPoint, SocketAction.ReciveData, ex.Message);

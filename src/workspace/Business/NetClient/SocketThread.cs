@@ -350,7 +350,8 @@ namespace Business.NetClient
                     {
                         Connect();
                     }
-                    Sendtime15 -= realDataCommandIntervalCount;
+                    //每轮等待10秒，另加上一轮数据上传后各等待的1秒
+                    Sendtime15 -= 10 + realDataCommandIntervalCount;
                     realDataCommandIntervalCount = 0;
                     #endregion
 
