@@ -214,19 +214,18 @@ namespace Business.NetClient
                     datas = ar.AsyncState as byte[];
                     datas = datas.Take(length).ToArray();
                 }
-                //重新连接后旧Socket上读到的数据照常处理，关闭旧Socket，不影响当前连接
-                if (socket != client)
+                //重新连接时旧Socket已在ConnectServer中关闭：它读到的数据照常处理，不影响当前连接
+                if (socket == client)
                 {
-                    socket.Close();
-                }
-                //远程Socket已经终止
-                else if (length == 0)
-                {
-                    DisConnectServer();
-                }
-                else
-                {
-                    BeginReciveData();
+                    //远程Socket已经终止
+                    if (length == 0)
+                    {
+                        DisConnectServer();
+                    }
+                    else
+                    {
+                        BeginReciveData();
+                    }
                 }
 
                 SocketCommand sc = new SocketCommand(datas) { Result = true, Action = SocketAction.ReciveData };
@@ -237,10 +236,9 @@ namespace Business.NetClient
             }
             catch (Exception ex)
             {
-                //旧Socket读数据出错，不影响当前连接
+                //旧Socket（已关闭）读数据出错，不影响当前连接
                 if (socket != client)
                 {
-                    socket.Close();
                     return;
                 }
                 if (ServerReviceDataError != null)
