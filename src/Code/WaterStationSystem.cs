@@ -34,25 +34,25 @@ namespace Business
         /// 测量数据采集完毕
         /// </summary>
         public event DataExhibitEventHandler DataSampled;
-        ReaderWriterLockSlim LookPool = new ReaderWriterLockSlim();
+        ReaderWriterLockSlim LockPool = new ReaderWriterLockSlim();
         public Dictionary<int, DisplayDataResult> LastDataPool = new Dictionary<int, DisplayDataResult>();
 
         public void PushData(DisplayDataResult data)
         {
-            this.LookPool.EnterWriteLock();
+            this.LockPool.EnterWriteLock();
             try
             {
                 this.LastDataPool[data.ItemID] = data.Copy();
             }
             finally
             {
-                this.LookPool.ExitWriteLock();
+                this.LockPool.ExitWriteLock();
             }
         }
 
         public DisplayDataResult PullData(int itemID)
         {
-            this.LookPool.EnterReadLock();
+            this.LockPool.EnterReadLock();
             try
             {
                 if (this.LastDataPool.Keys.Contains(itemID))
@@ -63,7 +63,7 @@ namespace Business
             }
             finally
             {
-                this.LookPool.ExitReadLock();
+                this.LockPool.ExitReadLock();
             }
         }
 
@@ -149,7 +149,7 @@ namespace Business
             this.LastStartSampler = DateTime.Now;
         }
 
-        private bool StartDeviceToDo(List<MeasureDevice> toStartDeviceCodeList, string OrderFromStr, Common.State_i12001 worktype, DBUtility.ActionToDoEn actionTodo, DBUtility.OrderFromEn orderFrom)
+        private bool StartDeviceToDo(List<MeasureDevice> toStartDeviceList, string OrderFromStr, Common.State_i12001 worktype, DBUtility.ActionToDoEn actionTodo, DBUtility.OrderFromEn orderFrom)
         {
             bool lastResult = true;
             Task sampTask = new Task(() =>
@@ -157,7 +157,7 @@ namespace Business
                 try
                 {
                     this.Devs_Lock.EnterReadLock();
-                    foreach (MeasureDevice dev in toStartDeviceCodeList)
+                    foreach (MeasureDevice dev in toStartDeviceList)
                     {
                         bool result = true;
                         for (int i = 0; i < 3; i++)
@@ -221,10 +221,6 @@ namespace Business
                 {
                     this.PLC_Lock.EnterReadLock();
                     return this._plcDev;
-                }
-                catch
-                {
-                    throw;
                 }
                 finally
                 {
@@ -479,12 +475,12 @@ namespace Business
         /// </summary>
         public WaterStationSystem()
         {
-            DataTable sererconfig = DBUtility.DbHelperSQL.Query("Select AutoID From TB_UploadServerConfig").Tables[0];
-            if (sererconfig != null && sererconfig.Rows.Count > 0)
+            DataTable serverConfig = DBUtility.DbHelperSQL.Query("Select AutoID From TB_UploadServerConfig").Tables[0];
+            if (serverConfig != null && serverConfig.Rows.Count > 0)
             {
-                for (int i = 0; i < sererconfig.Rows.Count; i++)
+                for (int i = 0; i < serverConfig.Rows.Count; i++)
                 {
-                    this.socketThrdList.Add(SocketThread.GetInstance(Convert.ToInt32(sererconfig.Rows[i][0])));
+                    this.socketThrdList.Add(SocketThread.GetInstance(Convert.ToInt32(serverConfig.Rows[i][0])));
                 }
             }
             foreach (var thrd in socketThrdList)
@@ -606,7 +602,7 @@ namespace Business
         /// <param name="action">操作类型</param>
         /// <param name="address">寄存器地址</param>
         /// <returns></returns>
-        public bool ControlDevEeletricToDo(string devCode, DBUtility.EletricCtrlTargetEn devType, DBUtility.EletricCtrlActionEn action, byte address)
+        public bool ControlDevEletricToDo(string devCode, DBUtility.EletricCtrlTargetEn devType, DBUtility.EletricCtrlActionEn action, byte address)
         {
             bool result = true;
             var dev = this.Lst_MeasureDevice.SingleOrDefault(x => x.DeviceCode == devCode);
@@ -668,11 +664,11 @@ namespace Business
             }
 
             inforStr = "正在启动PLC执行指定的流程【" + toRunFlow.FlowName + "】，请等待。。。";
-            Task stopTask = new Task(() =>
+            Task startTask = new Task(() =>
             {
                 this.PLCSystem.ToStartPLCMeasureFlow(toRunFlow);
             });
-            stopTask.Start();
+            startTask.Start();
             return true;
         }
 
@@ -1291,16 +1287,16 @@ namespace Business
 
             DateTime HandleGCTime = DateTime.MinValue;
 
-            int LastaskTimeRunTime = 0;
+            int TaskCheckCount = 0;
             while (true)
             {
                 #region 调度维护设备进行电源点的循环检查监测
-                if (LastaskTimeRunTime > 40 && this.PLCSystem != null && this.PLCSystem.CurTask != Common.En_SystemTask.系统维护)
+                if (TaskCheckCount > 40 && this.PLCSystem != null && this.PLCSystem.CurTask != Common.En_SystemTask.系统维护)
                 {
                     //每20秒检查一次调度任务
-                    LastaskTimeRunTime = 0;
-                    Task keepAliveTask = new Task(() => this.CheckTasks(DateTime.Now, ref LastPLCRunTime, ref LastDevRunTime));
-                    keepAliveTask.Start();
+                    TaskCheckCount = 0;
+                    Task checkTasksTask = new Task(() => this.CheckTasks(DateTime.Now, ref LastPLCRunTime, ref LastDevRunTime));
+                    checkTasksTask.Start();
                 }
                 #endregion
 
@@ -1326,17 +1322,17 @@ namespace Business
                             if (overLimit != null && overLimit.Tables.Count == 1 && overLimit.Tables[0].Rows.Count > 0)
                             {
                                 double resultvalue = -1;
-                                double a = -1;
-                                double b = -1;
+                                double minValue = -1;
+                                double maxValue = -1;
                                 for (int i = 0; i < overLimit.Tables[0].Rows.Count; i++)
                                 {
                                     resultvalue = Convert.ToDouble(overLimit.Tables[0].Rows[i]["Rd_Data"]);
-                                    a = Convert.ToDouble(overLimit.Tables[0].Rows[i]["ItemMinValue"]);
-                                    b = Convert.ToDouble(overLimit.Tables[0].Rows[i]["ItemMaxValue"]);
-                                    if ((a != -1 && a > resultvalue) || (b != -1 && b < resultvalue))
+                                    minValue = Convert.ToDouble(overLimit.Tables[0].Rows[i]["ItemMinValue"]);
+                                    maxValue = Convert.ToDouble(overLimit.Tables[0].Rows[i]["ItemMaxValue"]);
+                                    if ((minValue != -1 && minValue > resultvalue) || (maxValue != -1 && maxValue < resultvalue))
                                     {
                                         hasOutLimit = true;
-                                        strb.Append(string.Format(formatOverInfor, overLimit.Tables[0].Rows[i]["Item_Name"].ToString(), resultvalue.ToString("F2"), a, b));
+                                        strb.Append(string.Format(formatOverInfor, overLimit.Tables[0].Rows[i]["Item_Name"].ToString(), resultvalue.ToString("F2"), minValue, maxValue));
                                     }
                                 }
                             }
@@ -1350,7 +1346,7 @@ namespace Business
                     catch { }
                 }
                 #endregion
-                LastaskTimeRunTime++;
+                TaskCheckCount++;
 
                 Thread.Sleep(500);
             }
@@ -1369,19 +1365,19 @@ namespace Business
             }
             if (DateTime.Now.Month <= 6)
             {
-                DateTime foot = new DateTime(DateTime.Now.Year, 4, 1);
-                TimeSpan s = DateTime.Now - foot;
+                DateTime quarterStart = new DateTime(DateTime.Now.Year, 4, 1);
+                TimeSpan s = DateTime.Now - quarterStart;
                 return s.Days + 1;
             }
             if (DateTime.Now.Month <= 9)
             {
-                DateTime foot = new DateTime(DateTime.Now.Year, 7, 1);
-                TimeSpan s = DateTime.Now - foot;
+                DateTime quarterStart = new DateTime(DateTime.Now.Year, 7, 1);
+                TimeSpan s = DateTime.Now - quarterStart;
                 return s.Days + 1;
             }
             {
-                DateTime foot = new DateTime(DateTime.Now.Year, 10, 1);
-                TimeSpan s = DateTime.Now - foot;
+                DateTime quarterStart = new DateTime(DateTime.Now.Year, 10, 1);
+                TimeSpan s = DateTime.Now - quarterStart;
                 return s.Days + 1;
             }
         }
@@ -1393,8 +1389,8 @@ namespace Business
                 return DateTime.Now.DayOfYear;
             }
             {
-                DateTime foot = new DateTime(DateTime.Now.Year, 7, 1);
-                TimeSpan s = DateTime.Now - foot;
+                DateTime halfYearStart = new DateTime(DateTime.Now.Year, 7, 1);
+                TimeSpan s = DateTime.Now - halfYearStart;
                 return s.Days + 1;
             }
         }

@@ -307,7 +307,7 @@ namespace WaterStation.Tests
                 Instrument(s, 7, "MODBUS-RTU(HSJ)", "Ouman", s.File("hsj"), "1", "w01018");
                 var wss = Load();
 
-                Assert.True(wss.ControlDevEeletricToDo("w01018", (EletricCtrlTargetEn)0x30, (EletricCtrlActionEn)1, 2));
+                Assert.True(wss.ControlDevEletricToDo("w01018", (EletricCtrlTargetEn)0x30, (EletricCtrlActionEn)1, 2));
                 Assert.True(Station.WaitFor(() => s.Lines.Any(l => l.StartsWith("hsj > 01 06 00 30 02 01"))));
                 Settle();
             }

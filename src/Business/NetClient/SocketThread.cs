@@ -242,7 +242,7 @@ namespace Business.NetClient
         /// 向外部通知消息
         /// </summary>
         /// <param name="msg">外部消息情况</param>
-        private void OnSoctetMessage(string msg)
+        private void OnSocketMessage(string msg)
         {
             if (SocketThreadMessage != null)
             {
@@ -284,7 +284,7 @@ namespace Business.NetClient
             catch (System.Exception ex)
             {
                 IsStart = false;
-                OnSoctetMessage("[StartThreadException]" + ex.Message);
+                OnSocketMessage("[StartThreadException]" + ex.Message);
             }
         }
 
@@ -306,7 +306,7 @@ namespace Business.NetClient
             }
             catch (System.Exception ex)
             {
-                OnSoctetMessage("[StopThreadException]" + ex.Message);
+                OnSocketMessage("[StopThreadException]" + ex.Message);
             }
         }
 
@@ -319,7 +319,7 @@ namespace Business.NetClient
             bool besendcode = true;
             //实时数据发送计数
             int Sendtime15 = 280;  //每隔280秒发送一次实时
-            int Sendtime3 = 5;
+            int Sendtime5 = 5;
             int SendserverConfig = 3;
             int Sendtime2 = -1;
             int realDataCommandIntervalCount = 0;
@@ -378,9 +378,9 @@ namespace Business.NetClient
                     #region 5分钟发送上下限，以及发送均值数据
                     if (DateTime.Now.Minute % 5 == 0)
                     {
-                        if (Sendtime3 != DateTime.Now.Minute)
+                        if (Sendtime5 != DateTime.Now.Minute)
                         {
-                            Sendtime3 = DateTime.Now.Minute;
+                            Sendtime5 = DateTime.Now.Minute;
 
                             //发送上下限
                             GB212Command cmd = CreateCommand("2011", String.Empty);
@@ -462,7 +462,7 @@ namespace Business.NetClient
                 }
                 catch (System.Exception ex)
                 {
-                    OnSoctetMessage("[ProduceRunException]" + ex.Message);
+                    OnSocketMessage("[ProduceRunException]" + ex.Message);
                     if (ex.Message == "正在中止线程。") //主动引发的线程已被停止异常，请向上传递
                     {
                         throw ex;
@@ -508,7 +508,7 @@ namespace Business.NetClient
                     }
                     catch (System.Exception ex)
                     {
-                        OnSoctetMessage("[ExcuteCommandException]" + ex.Message);
+                        OnSocketMessage("[ExcuteCommandException]" + ex.Message);
                     }
                 }
             }
@@ -794,7 +794,7 @@ namespace Business.NetClient
             }
             catch (System.Exception ex)
             {
-                OnSoctetMessage("[SendCommandException]" + ex.Message);
+                OnSocketMessage("[SendCommandException]" + ex.Message);
             }
         }
 

@@ -763,11 +763,11 @@ namespace Business.NetProtocol
             {
                 try
                 {
-                    List<DBUtility.UploadDataResult> recoreds = this.GetUploadData(false, lastDate);
-                    if (recoreds != null && recoreds.Count > 0)
+                    List<DBUtility.UploadDataResult> records = this.GetUploadData(false, lastDate);
+                    if (records != null && records.Count > 0)
                     {
                         sb.Append("DataTime=" + lastDate.ToString("yyyyMMddHHmmss"));
-                        foreach (DBUtility.UploadDataResult di in recoreds)
+                        foreach (DBUtility.UploadDataResult di in records)
                         {
                             sb.Append(";" + di.ItemCode + "-Rtd=" + di.Data.ToString("F4") + "," + di.ItemCode + "-Flag=N");
                         }
@@ -790,11 +790,11 @@ namespace Business.NetProtocol
             StringBuilder sb = new StringBuilder();
             try
             {
-                List<DBUtility.UploadDataResult> recoreds = this.GetUploadData(false, dt);
-                if (recoreds != null && recoreds.Count > 0)
+                List<DBUtility.UploadDataResult> records = this.GetUploadData(false, dt);
+                if (records != null && records.Count > 0)
                 {
                     sb.Append("DataTime=" + dt.ToString("yyyyMMddHHmmss"));
-                    foreach (DBUtility.UploadDataResult di in recoreds)
+                    foreach (DBUtility.UploadDataResult di in records)
                     {
                         sb.Append(";" + di.ItemCode + "-Rtd=" + di.Data.ToString("F4") + "," + di.ItemCode + "-Flag=N");
                     }
@@ -1147,11 +1147,11 @@ namespace Business.NetProtocol
             {
                 try
                 {
-                    List<DBUtility.UploadDataResult> recoreds = this.GetUploadData(false, lastDate);
-                    if (recoreds != null && recoreds.Count > 0)
+                    List<DBUtility.UploadDataResult> records = this.GetUploadData(false, lastDate);
+                    if (records != null && records.Count > 0)
                     {
                         sb.Append("DataTime=" + lastDate.ToString("yyyyMMddHHmmss"));
-                        foreach (DBUtility.UploadDataResult di in recoreds)
+                        foreach (DBUtility.UploadDataResult di in records)
                         {
                             sb.Append(";" + di.ItemCode + "-Avg=" + di.Data.ToString("F4") + "," + di.ItemCode + "-Flag=N");
                         }
@@ -1173,11 +1173,11 @@ namespace Business.NetProtocol
             StringBuilder sb = new StringBuilder();
             try
             {
-                List<DBUtility.UploadDataResult> recoreds = this.GetUploadData(false, dt);
-                if (recoreds != null && recoreds.Count > 0)
+                List<DBUtility.UploadDataResult> records = this.GetUploadData(false, dt);
+                if (records != null && records.Count > 0)
                 {
                     sb.Append("DataTime=" + dt.ToString("yyyyMMddHHmmss"));
-                    foreach (DBUtility.UploadDataResult di in recoreds)
+                    foreach (DBUtility.UploadDataResult di in records)
                     {
                         sb.Append(";" + di.ItemCode + "-Avg=" + di.Data.ToString("F4") + "," + di.ItemCode + "-Flag=N");
                     }
@@ -1199,12 +1199,12 @@ namespace Business.NetProtocol
             switch (recordType)
             {
                 case 0: //零点核查
-                    double spunValue = 1;
+                    double spanValue = 1;
                     string strValue = DBUtility.Configs.GetConfig("KDSpanValue", dataRecord.ItemCode);
-                    double.TryParse(strValue, out spunValue);
+                    double.TryParse(strValue, out spanValue);
                     sb.Append(";" + dataRecord.ItemCode + "-Check=" + dataRecord.Data.ToString("F4") + ","
                         + dataRecord.ItemCode + "-StandardValue=" + dataRecord.StandardValue.ToString("F4") + ","
-                        + dataRecord.ItemCode + "-SpanValue=" + spunValue.ToString("F4") + ","
+                        + dataRecord.ItemCode + "-SpanValue=" + spanValue.ToString("F4") + ","
                          + dataRecord.ItemCode + "-Flag=N");
                     cnStr = "2065";
                     break;
@@ -1215,13 +1215,13 @@ namespace Business.NetProtocol
                     cnStr = "2062";
                     break;
                 case 2: //量程核查
-                    double spenValue = 1;
+                    double spanValue2 = 1;
                     string strValue2 = DBUtility.Configs.GetConfig("KDSpanValue", dataRecord.ItemCode);
-                    double.TryParse(strValue2, out spenValue);
+                    double.TryParse(strValue2, out spanValue2);
 
                     sb.Append(";" + dataRecord.ItemCode + "-Check=" + dataRecord.Data.ToString("F4") + ","
                         + dataRecord.ItemCode + "-StandardValue=" + dataRecord.StandardValue.ToString("F4") + ","
-                        + dataRecord.ItemCode + "-SpanValue=" + spenValue.ToString("F4") + ","
+                        + dataRecord.ItemCode + "-SpanValue=" + spanValue2.ToString("F4") + ","
                          + dataRecord.ItemCode + "-Flag=N");
                     cnStr = "2066";
                     break;
@@ -1247,12 +1247,12 @@ namespace Business.NetProtocol
             switch (recordType)
             {
                 case 0: //零点核查
-                    double spunValue = 1;
+                    double spanValue = 1;
                     string strValue = DBUtility.Configs.GetConfig("KDSpanValue", dataRecord.ItemCode);
-                    double.TryParse(strValue, out spunValue);
+                    double.TryParse(strValue, out spanValue);
                     sb.Append(";" + dataRecord.ItemCode + "-Check=" + dataRecord.Data.ToString("F4") + ","
                         + dataRecord.ItemCode + "-StandardValue=" + dataRecord.StandardValue.ToString("F4") + ","
-                        + dataRecord.ItemCode + "-SpanValue=" + spunValue.ToString("F4") + ","
+                        + dataRecord.ItemCode + "-SpanValue=" + spanValue.ToString("F4") + ","
                          + dataRecord.ItemCode + "-Flag=N");
                     cnStr = "2065";
                     break;
@@ -1263,13 +1263,13 @@ namespace Business.NetProtocol
                     cnStr = "2062";
                     break;
                 case 2: //量程核查
-                    double spenValue = 1;
+                    double spanValue2 = 1;
                     string strValue2 = DBUtility.Configs.GetConfig("KDSpanValue", dataRecord.ItemCode);
-                    double.TryParse(strValue2, out spenValue);
+                    double.TryParse(strValue2, out spanValue2);
 
                     sb.Append(";" + dataRecord.ItemCode + "-Check=" + dataRecord.Data.ToString("F4") + ","
                         + dataRecord.ItemCode + "-StandardValue=" + dataRecord.StandardValue.ToString("F4") + ","
-                        + dataRecord.ItemCode + "-SpanValue=" + spenValue.ToString("F4") + ","
+                        + dataRecord.ItemCode + "-SpanValue=" + spanValue2.ToString("F4") + ","
                          + dataRecord.ItemCode + "-Flag=N");
                     cnStr = "2066";
                     break;
@@ -1370,11 +1370,11 @@ namespace Business.NetProtocol
             {
                 try
                 {
-                    List<DBUtility.UploadDataResult> recoreds = this.GetQualityData(1, lastDate);
-                    if (recoreds != null && recoreds.Count > 0)
+                    List<DBUtility.UploadDataResult> records = this.GetQualityData(1, lastDate);
+                    if (records != null && records.Count > 0)
                     {
                         sb.Append("DataTime=" + lastDate.ToString("yyyyMMddHHmmss"));
-                        foreach (DBUtility.UploadDataResult di in recoreds)
+                        foreach (DBUtility.UploadDataResult di in records)
                         {
                             sb.Append(";" + di.ItemCode + "-Check=" + di.Data.ToString("F4") + "," + di.ItemCode + "-StandardValue=" + di.StandardValue.ToString("F4") + "," + di.ItemCode + "-Flag=N");
                             DBUtility.DbHelperSQL.ExecuteSql("Update QualityData Set UploadFlag=1 Where Rd_ItemID=" + di.ItemID + " and Rd_DateTime='" + di.DataTime.ToString("yyyy-MM-dd HH:mm:ss") + "'");
@@ -1422,11 +1422,11 @@ namespace Business.NetProtocol
             {
                 try
                 {
-                    List<DBUtility.UploadDataResult> recoreds = this.GetQualityData5Params(1, lastDate);
-                    if (recoreds != null && recoreds.Count > 0)
+                    List<DBUtility.UploadDataResult> records = this.GetQualityData5Params(1, lastDate);
+                    if (records != null && records.Count > 0)
                     {
                         sb.Append("DataTime=" + lastDate.ToString("yyyyMMddHHmmss"));
-                        foreach (DBUtility.UploadDataResult di in recoreds)
+                        foreach (DBUtility.UploadDataResult di in records)
                         {
                             sb.Append(";" + di.ItemCode + "-Check=" + di.Data.ToString("F4") + "," + di.ItemCode + "-StandardValue=" + di.StandardValue.ToString("F4") + "," + di.ItemCode + "-Flag=N");
                             DBUtility.DbHelperSQL.ExecuteSql("Update QualityData5Params Set UploadFlag=1 Where Rd_ItemID=" + di.ItemID + " and Rd_DateTime='" + di.DataTime.ToString("yyyy-MM-dd HH:mm:ss") + "'");
@@ -1478,12 +1478,12 @@ namespace Business.NetProtocol
             {
                 try
                 {
-                    List<DBUtility.MeasureRecoveryResult> recoreds = this.GetMeasureRecoveryData(lastDate);
-                    if (recoreds != null && recoreds.Count > 0)
+                    List<DBUtility.MeasureRecoveryResult> records = this.GetMeasureRecoveryData(lastDate);
+                    if (records != null && records.Count > 0)
                     {
                         sb.Append("DataTime=" + lastDate.ToString("yyyyMMddHHmmss") + ";");
                         string strValue = "{0}-WaterTime={6},{0}-Water={1},{0}-Check={2},{0}-Chroma={3},{0}-Volume={4},{0}-DVolume={5},{0}-Flag=N;";
-                        foreach (DBUtility.MeasureRecoveryResult di in recoreds)
+                        foreach (DBUtility.MeasureRecoveryResult di in records)
                         {
                             sb.Append(string.Format(strValue, di.ItemCode, di.C0, di.C1,
                                 di.C2, di.V1, di.V0, lastDate.ToString("yyyyMMddHHmmss")));
@@ -1508,12 +1508,12 @@ namespace Business.NetProtocol
             StringBuilder sb = new StringBuilder();
             try
             {
-                List<DBUtility.MeasureRecoveryResult> recoreds = this.GetMeasureRecoveryData(recordid);
-                if (recoreds != null && recoreds.Count > 0)
+                List<DBUtility.MeasureRecoveryResult> records = this.GetMeasureRecoveryData(recordid);
+                if (records != null && records.Count > 0)
                 {
-                    sb.Append("DataTime=" + recoreds[0].DataTime.ToString("yyyyMMddHHmmss") + ";");
+                    sb.Append("DataTime=" + records[0].DataTime.ToString("yyyyMMddHHmmss") + ";");
                     string strValue = "{0}-WaterTime={6},{0}-Water={1},{0}-Check={2},{0}-Chroma={3},{0}-Volume={4},{0}-DVolume={5},{0}-Flag=hd;";
-                    foreach (DBUtility.MeasureRecoveryResult di in recoreds)
+                    foreach (DBUtility.MeasureRecoveryResult di in records)
                     {
                         sb.Append(string.Format(strValue, di.ItemCode, di.C0, di.C1,
                             di.C2, di.V1, di.V0, di.DataTime.ToString("yyyyMMddHHmmss")));
@@ -1565,11 +1565,11 @@ namespace Business.NetProtocol
             {
                 try
                 {
-                    List<DBUtility.UploadDataResult> recoreds = this.GetQualityData(3, lastDate);
-                    if (recoreds != null && recoreds.Count > 0)
+                    List<DBUtility.UploadDataResult> records = this.GetQualityData(3, lastDate);
+                    if (records != null && records.Count > 0)
                     {
                         sb.Append("DataTime=" + lastDate.ToString("yyyyMMddHHmmss"));
-                        foreach (DBUtility.UploadDataResult di in recoreds)
+                        foreach (DBUtility.UploadDataResult di in records)
                         {
                             sb.Append(";" + di.ItemCode + "-WaterTime=" + lastDate.ToString("yyyyMMddHHmmss") + ","
                                 + di.ItemCode + "-Water=" + di.Data.ToString("F4") + ","
@@ -1623,22 +1623,22 @@ namespace Business.NetProtocol
             {
                 try
                 {
-                    List<DBUtility.UploadDataResult> recoreds = this.GetQualityData(0, lastDate);
-                    if (recoreds != null && recoreds.Count > 0)
+                    List<DBUtility.UploadDataResult> records = this.GetQualityData(0, lastDate);
+                    if (records != null && records.Count > 0)
                     {
                         sb.Append("DataTime=" + lastDate.ToString("yyyyMMddHHmmss"));
-                        double spun;
+                        double spanValue;
                         string strValue2;
 
-                        foreach (DBUtility.UploadDataResult di in recoreds)
+                        foreach (DBUtility.UploadDataResult di in records)
                         {
-                            spun = 1;
+                            spanValue = 1;
                             strValue2 = DBUtility.Configs.GetConfig("KDSpanValue", di.ItemCode);
-                            double.TryParse(strValue2, out spun);
+                            double.TryParse(strValue2, out spanValue);
 
                             sb.Append(";" + di.ItemCode + "-Check=" + di.Data.ToString("F4") + ","
                                         + di.ItemCode + "-StandardValue=" + di.StandardValue.ToString("F4") + ","
-                                        + di.ItemCode + "-SpanValue=" + spun.ToString("F4") + ","
+                                        + di.ItemCode + "-SpanValue=" + spanValue.ToString("F4") + ","
                                          + di.ItemCode + "-Flag=N");
                             DBUtility.DbHelperSQL.ExecuteSql("Update QualityData Set UploadFlag=1 Where Rd_ItemID=" + di.ItemID + " and Rd_DateTime='" + di.DataTime.ToString("yyyy-MM-dd HH:mm:ss") + "'");
                         }
@@ -1691,22 +1691,22 @@ namespace Business.NetProtocol
             {
                 try
                 {
-                    List<DBUtility.UploadDataResult> recoreds = this.GetQualityData(2, lastDate);
-                    if (recoreds != null && recoreds.Count > 0)
+                    List<DBUtility.UploadDataResult> records = this.GetQualityData(2, lastDate);
+                    if (records != null && records.Count > 0)
                     {
                         sb.Append("DataTime=" + lastDate.ToString("yyyyMMddHHmmss"));
-                        double spen;
+                        double spanValue;
                         string strValue2;
 
-                        foreach (DBUtility.UploadDataResult di in recoreds)
+                        foreach (DBUtility.UploadDataResult di in records)
                         {
-                            spen = 1;
+                            spanValue = 1;
                             strValue2 = DBUtility.Configs.GetConfig("KDSpanValue", di.ItemCode);
-                            double.TryParse(strValue2, out spen);
+                            double.TryParse(strValue2, out spanValue);
 
                             sb.Append(";" + di.ItemCode + "-Check=" + di.Data.ToString("F4") + ","
                                         + di.ItemCode + "-StandardValue=" + di.StandardValue.ToString("F4") + ","
-                                        + di.ItemCode + "-SpanValue=" + spen.ToString("F4") + ","
+                                        + di.ItemCode + "-SpanValue=" + spanValue.ToString("F4") + ","
                                          + di.ItemCode + "-Flag=N");
                             DBUtility.DbHelperSQL.ExecuteSql("Update QualityData Set UploadFlag=1 Where Rd_ItemID=" + di.ItemID + " and Rd_DateTime='" + di.DataTime.ToString("yyyy-MM-dd HH:mm:ss") + "'");
                         }

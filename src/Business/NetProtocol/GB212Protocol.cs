@@ -37,16 +37,13 @@ namespace Business.NetProtocol
                         cmd.CP = remoteCommand.Substring(indexCp, indexLast - indexCp);
                         remoteCommand = remoteCommand.Substring(0, indexCp - 5);
 
-                        string[] contents;
-                        contents = remoteCommand.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                        string[] contents = remoteCommand.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                         if (contents == null || contents.Length == 0)
                         {
                             return null;
                         }
 
-                        string search = null;
-
-                        search = contents.SingleOrDefault(x => x.StartsWith("QN="));
+                        string search = contents.SingleOrDefault(x => x.StartsWith("QN="));
                         if (!string.IsNullOrEmpty(search))
                         {
                             cmd.QN = search.Substring(3);
@@ -103,7 +100,7 @@ namespace Business.NetProtocol
         {
             if (cmd != null)
             {
-                string reutrnCommand;
+                string returnCommand;
 
                 Encoding coding = Encoding.GetEncoding(936);
                 string rCommand = cmd.ToString();
@@ -114,10 +111,10 @@ namespace Business.NetProtocol
                 byte hi, lo;
                 this.CalculateCRC(data, data.Length, out hi, out lo);
 
-                reutrnCommand = "##" + lenCommand + rCommand + ToHexString(new byte[] { hi, lo }) + "\r\n";
+                returnCommand = "##" + lenCommand + rCommand + ToHexString(new byte[] { hi, lo }) + "\r\n";
 
                 rCommand = string.Empty;
-                return Encoding.GetEncoding(936).GetBytes(reutrnCommand);
+                return Encoding.GetEncoding(936).GetBytes(returnCommand);
             }
             return null;
         }
@@ -131,7 +128,7 @@ namespace Business.NetProtocol
         {
             if (orderstr != null)
             {
-                string reutrnCommand;
+                string returnCommand;
 
                 Encoding coding = Encoding.GetEncoding(936);
 
@@ -141,9 +138,9 @@ namespace Business.NetProtocol
                 byte hi, lo;
                 this.CalculateCRC(data, data.Length, out hi, out lo);
 
-                reutrnCommand = "##" + lenCommand + orderstr + ToHexString(new byte[] { hi, lo }) + "\r\n";
+                returnCommand = "##" + lenCommand + orderstr + ToHexString(new byte[] { hi, lo }) + "\r\n";
 
-                return Encoding.GetEncoding(936).GetBytes(reutrnCommand);
+                return Encoding.GetEncoding(936).GetBytes(returnCommand);
             }
             return null;
         }
@@ -178,17 +175,17 @@ namespace Business.NetProtocol
                 pChecksum = (ushort)(pChecksum ^ pByte[i]);
                 for (int j = 0; j < 8; j++)
                 {
-                    ushort num3;
+                    ushort lowBit;
                     if ((pChecksum & 1) == 1)
                     {
-                        num3 = 1;
+                        lowBit = 1;
                     }
                     else
                     {
-                        num3 = 0;
+                        lowBit = 0;
                     }
                     pChecksum = (ushort)(pChecksum >> 1);
-                    if (num3 != ((ushort)0))
+                    if (lowBit != 0)
                     {
                         pChecksum = (ushort)(pChecksum ^ 40961);
                     }
@@ -216,10 +213,10 @@ namespace Business.NetProtocol
 
         private void CalculateCRC(byte[] pByte, int nNumberOfBytes, out byte hi, out byte lo)
         {
-            ushort num;
-            this.CalculateCRC(pByte, nNumberOfBytes, out num);
-            lo = (byte)(num & 0xff);
-            hi = (byte)((num & 65280) >> 8);
+            ushort checksum;
+            this.CalculateCRC(pByte, nNumberOfBytes, out checksum);
+            lo = (byte)(checksum & 0xff);
+            hi = (byte)((checksum & 65280) >> 8);
         }
     }
 }
