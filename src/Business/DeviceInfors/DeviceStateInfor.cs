@@ -99,8 +99,7 @@ namespace Business.DeviceInfors
 
         public static DeviceStateInfor GetDeviceStateByCode(string deviceCode, string stateCode)
         {
-            DeviceStateInfor infor = AllDeviceState.SingleOrDefault(x => x.DeviceCode == deviceCode && x.StateCode == stateCode);
-            return infor;
+            return AllDeviceState.SingleOrDefault(x => x.DeviceCode == deviceCode && x.StateCode == stateCode);
         }
 
         public static DeviceStateInfor GetDeviceStateByItemID(int itemID,string stateCode)
@@ -108,8 +107,7 @@ namespace Business.DeviceInfors
             try
             {
                 string deviceCode = DbHelperSQL.GetSingle("Select Item_GCode From Item Where Item_ID=" + itemID).ToString();
-                DeviceStateInfor infor = AllDeviceState.SingleOrDefault(x => x.DeviceCode == deviceCode && x.StateCode == stateCode);
-                return infor;
+                return AllDeviceState.SingleOrDefault(x => x.DeviceCode == deviceCode && x.StateCode == stateCode);
             }
             catch
             {
@@ -119,8 +117,7 @@ namespace Business.DeviceInfors
 
         public static List<DeviceStateInfor> GetAllStateByDeviceCode(string deviceCode)
         {
-            List<DeviceStateInfor> returnList = AllDeviceState.Where(x => x.DeviceCode == deviceCode).ToList();
-            return returnList;
+            return AllDeviceState.Where(x => x.DeviceCode == deviceCode).ToList();
         }
         
         public static List<DeviceStateInfor> GetAllStateByDeviceItemID(int itemID)
@@ -128,8 +125,7 @@ namespace Business.DeviceInfors
             try
             {
                 string deviceCode = DbHelperSQL.GetSingle("Select Item_GCode From Item Where Item_ID=" + itemID).ToString();
-                List<DeviceStateInfor> returnList = AllDeviceState.Where(x => x.DeviceCode == deviceCode).ToList();
-                return returnList;
+                return AllDeviceState.Where(x => x.DeviceCode == deviceCode).ToList();
             }
             catch
             {

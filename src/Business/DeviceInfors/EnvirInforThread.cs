@@ -76,12 +76,12 @@ namespace Business.DeviceInfors
                 //获得环境Item
                 try
                 {
-                    string countSql = @"SELECT [MI_ID]
+                    string itemSql = @"SELECT [MI_ID]
 	                            ,Item_Name
 	                            ,iu_name
                             FROM [MonitorItem],Item,ItemUnit
                             where [MI_ItemID] = item.Item_ID and [MI_IuID]=ItemUnit.Iu_ID";
-                    DataTable dt = DbHelperSQL.Query(countSql).Tables[0];
+                    DataTable dt = DbHelperSQL.Query(itemSql).Tables[0];
 
                     //得到数据
                     if (dt != null && dt.Rows.Count > 0)

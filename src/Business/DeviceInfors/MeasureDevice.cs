@@ -318,19 +318,19 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
         /// <summary>
         /// 构造函数
         /// </summary>
-        /// <param name="deiviceName">设备名称</param>
+        /// <param name="deviceName">设备名称</param>
         /// <param name="protocol">设备协议</param>
         /// <param name="type">设备类型</param>
-        /// <param name="DeviceCode">设备编号</param>
-        public MeasureDevice(string deiviceName, IDevProtocol protocol, En_DeviceType type,string DeviceCode,int MeasureItemID)
+        /// <param name="deviceCode">设备编号</param>
+        public MeasureDevice(string deviceName, IDevProtocol protocol, En_DeviceType type,string deviceCode,int measureItemID)
         {
-            this.DeviceName = deiviceName;
+            this.DeviceName = deviceName;
             this.Protocol = protocol;
             this.DeviceType = type;
-            this.DeviceCode = DeviceCode;
-            this.MeasureItemID = MeasureItemID;
+            this.DeviceCode = deviceCode;
+            this.MeasureItemID = measureItemID;
 
-            equipitem = new EquipItem(MeasureItemID);
+            equipitem = new EquipItem(measureItemID);
             Equipment equipment = new Equipment(equipitem.Ei_EqID);
             this.PortName = equipment.Eq_ComName;
             InitSettings();
@@ -409,17 +409,17 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
         {
             byte[] requestBuffer = null;
             byte[] resultBuffer = null;
-            int _i = 5;
+            int pollCountdown = 5;
             while (true)
             {
                 Thread.Sleep(20 * 1000);//20秒
-                _i--;
+                pollCountdown--;
                 //搜集数据
                 try
                 {
                     if (DeviceType == En_DeviceType.Ouman)
                     {
-                        if (_i % 2 == 1)
+                        if (pollCountdown % 2 == 1)
                         {
                             requestBuffer = Protocol.GetCommandForReadRegister(byte.Parse(equipitem.Ei_addr), new byte[] { 0x10, 0x00 }, new byte[] { 0x00, 0x40 });
                         }
@@ -485,7 +485,7 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
                             }
 
                             //数据试图
-                            DisplayDataResult dr = displayDataResults.FirstOrDefault(x => (int)x.DataFlag == (int)EN_DataFlag.MeasureResult);//测量结果用于显示
+                            DisplayDataResult dr = displayDataResults.FirstOrDefault(x => x.DataFlag == EN_DataFlag.MeasureResult);//测量结果用于显示
                             if (dr != null && DataExhibit != null)
                             {
                                 this.DataExhibit(this, dr);
@@ -497,9 +497,9 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
                 {
 
                 }
-                if (_i == 0)
+                if (pollCountdown == 0)
                 {
-                    _i = 5;
+                    pollCountdown = 5;
                     #region 用于五参数获取数据
                     //读取工作状态
                     //获取报警信息
@@ -565,10 +565,10 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
         private void InitSettings()
         {
             PropertyInfo[] propertyInfoArray = typeof(MeasureDevice).GetProperties();
-            var pid = from field in propertyInfoArray
-                      where (InformationCode)Attribute.GetCustomAttribute(field, typeof(InformationCode)) != null
-                      select field;
-            foreach (PropertyInfo p in pid)
+            var codedProperties = from property in propertyInfoArray
+                      where Attribute.GetCustomAttribute(property, typeof(InformationCode)) != null
+                      select property;
+            foreach (PropertyInfo p in codedProperties)
             {
                 InformationCode ic = (InformationCode)Attribute.GetCustomAttribute(p, typeof(InformationCode));
                 if (ic.InforType == En_InforType.Setting)
@@ -586,10 +586,10 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
         {
             PropertyInfo[] propertyInfoArray = typeof(MeasureDevice).GetProperties();//提取属性方程
             /*提取含有特定特性的属性*/
-            var pid = from field in propertyInfoArray
-                      where (InformationCode)Attribute.GetCustomAttribute(field, typeof(InformationCode)) != null
-                      select field;
-            foreach (PropertyInfo p in pid)
+            var codedProperties = from property in propertyInfoArray
+                      where Attribute.GetCustomAttribute(property, typeof(InformationCode)) != null
+                      select property;
+            foreach (PropertyInfo p in codedProperties)
             {
                 InformationCode ic = (InformationCode)Attribute.GetCustomAttribute(p, typeof(InformationCode));
                 if (ic.InforType == En_InforType.Setting)
@@ -945,13 +945,13 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
 
                     btw[1] = responseBuffer[curIndex++];
                     btw[0] = responseBuffer[curIndex++];
-                    short minute = BitConverter.ToInt16(btw, 0);
-                    this.DispelTemper = minute.ToString();
+                    short dispelTemper = BitConverter.ToInt16(btw, 0);
+                    this.DispelTemper = dispelTemper.ToString();
 
                     btw[1] = responseBuffer[curIndex++];
                     btw[0] = responseBuffer[curIndex++];
-                    short second = BitConverter.ToInt16(btw, 0);
-                    this.DispelMinutes = second.ToString();
+                    short dispelMinutes = BitConverter.ToInt16(btw, 0);
+                    this.DispelMinutes = dispelMinutes.ToString();
 
                     curIndex += 4;
 
@@ -1154,7 +1154,7 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
                 if (!r)
                 {
                     //测量数据单独保存
-                    if ((int)toSaveModel.DataFlag == (int)EN_DataFlag.MeasureResult)
+                    if (toSaveModel.DataFlag == EN_DataFlag.MeasureResult)
                     {
                         RealTimeData measdata = RealTimeData.GetItemModelByIDAndDate(MeasureItemID, dt);//查询管理信息
                         if (measdata.Rd_ID <= 0 && toSaveModel.DataTime >= dt && toSaveModel.DataTime <= dt.AddHours(RunInter))
@@ -1203,17 +1203,17 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
                         qadata.Rd_ItemID = toSaveModel.ItemID;
                         //标样值定义值
                         string std = string.Empty;
-                        if ((int)toSaveModel.DataFlag == (int)EN_DataFlag.Blank || (int)toSaveModel.DataFlag == (int)EN_DataFlag.BiaoDingBlank)
+                        if (toSaveModel.DataFlag == EN_DataFlag.Blank || toSaveModel.DataFlag == EN_DataFlag.BiaoDingBlank)
                         {
                             std = Configs.GetConfig("ZeroStandard", DeviceCode);
                             qadata.Rd_Type = QulityDataType.ZeroAuto;
                         }
-                        else if ((int)toSaveModel.DataFlag == (int)EN_DataFlag.Standard || (int)toSaveModel.DataFlag == (int)EN_DataFlag.StandardWater)
+                        else if (toSaveModel.DataFlag == EN_DataFlag.Standard || toSaveModel.DataFlag == EN_DataFlag.StandardWater)
                         {
                             std = Configs.GetConfig("SCStandard", DeviceCode);
                             qadata.Rd_Type = QulityDataType.SCAuto;
                         }
-                        else if ((int)toSaveModel.DataFlag == (int)EN_DataFlag.CalibrationPoint)
+                        else if (toSaveModel.DataFlag == EN_DataFlag.CalibrationPoint)
                         {
                             std = Configs.GetConfig("KDStandard", DeviceCode);
                             qadata.Rd_Type = QulityDataType.KDAuto;
@@ -1286,7 +1286,7 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
             else
             {
                 //测量数据单独保存
-                if ((int)toSaveModel.DataFlag == (int)EN_DataFlag.MeasureResult)
+                if (toSaveModel.DataFlag == EN_DataFlag.MeasureResult)
                 {
                     RealTimeData measdata = RealTimeData.GetItemModelByIDAndDate(MeasureItemID, dt);//查询管理信息
                     if (measdata.Rd_ID <= 0 && toSaveModel.DataTime >= dt)
@@ -1327,7 +1327,7 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
                         }
                     }
                 }
-                else if ((int)toSaveModel.DataFlag == (int)EN_DataFlag.CalibrationPoint)
+                else if (toSaveModel.DataFlag == EN_DataFlag.CalibrationPoint)
                 {
                     //读取最近一次的结果
                     QualityData_Auto autoData = QualityData_Auto.GetLastQulityData(MeasureItemID, QulityDataType.KDAuto);
@@ -1345,8 +1345,8 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
                         //判定是否为自动巡检任务
                         //首页数据为整点时间，因此反向对巡检任务时间进行判定，误差半小时范围内，重新计算首页数据数据时间
                         DateTime sampleDt = toSaveModel.DataTime;
-                        DateTime recodeDt = toSaveModel.DataTime;
-                        if (CheckIsPlanHour(QulityDataType.KDAuto, sampleDt, out recodeDt))
+                        DateTime recordDt = toSaveModel.DataTime;
+                        if (CheckIsPlanHour(QulityDataType.KDAuto, sampleDt, out recordDt))
                         {
                             if(CheckNeedRepairMeasure(QulityDataType.KDAuto, toSaveModel.Data))//需要重新定标
                                 autoData.UploadFlag = -2;
@@ -1363,11 +1363,11 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
                             autoData.UploadFlag = -1;
                         }
                         autoData.Rd_Data = toSaveModel.Data;
-                        autoData.Rd_DateTime = recodeDt;
+                        autoData.Rd_DateTime = recordDt;
                         autoData.Add();
                     }
                 }
-                else if ((int)toSaveModel.DataFlag == (int)EN_DataFlag.Blank)
+                else if (toSaveModel.DataFlag == EN_DataFlag.Blank)
                 {
                     //读取最近一次的结果
                     QualityData_Auto autoData = QualityData_Auto.GetLastQulityData(MeasureItemID, QulityDataType.ZeroAuto);
@@ -1385,8 +1385,8 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
                         //判定是否为自动巡检任务
                         //首页数据为整点时间，因此反向对巡检任务时间进行判定，误差半小时范围内，重新计算首页数据数据时间
                         DateTime sampleDt = toSaveModel.DataTime;
-                        DateTime recodeDt = toSaveModel.DataTime;
-                        if (CheckIsPlanHour(QulityDataType.ZeroAuto, sampleDt, out recodeDt))
+                        DateTime recordDt = toSaveModel.DataTime;
+                        if (CheckIsPlanHour(QulityDataType.ZeroAuto, sampleDt, out recordDt))
                         {
                             if (CheckNeedRepairMeasure(QulityDataType.ZeroAuto, toSaveModel.Data))//需要重新定标
                                 autoData.UploadFlag = -2;
@@ -1404,11 +1404,11 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
                         }
 
                         autoData.Rd_Data = toSaveModel.Data;
-                        autoData.Rd_DateTime = recodeDt;
+                        autoData.Rd_DateTime = recordDt;
                         autoData.Add();
                     }
                 }
-                else if ((int)toSaveModel.DataFlag == (int)EN_DataFlag.StandardWater)
+                else if (toSaveModel.DataFlag == EN_DataFlag.StandardWater)
                 {
                     //读取最近一次的结果
                     QualityData_Auto autoData = QualityData_Auto.GetLastQulityData(MeasureItemID, QulityDataType.SCAuto);
@@ -1426,8 +1426,8 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
                         //判定是否为自动巡检任务
                         //首页数据为整点时间，因此反向对巡检任务时间进行判定，误差半小时范围内，重新计算首页数据数据时间
                         DateTime sampleDt = toSaveModel.DataTime;
-                        DateTime recodeDt = toSaveModel.DataTime;
-                        if (CheckIsPlanHour(QulityDataType.SCAuto, sampleDt, out recodeDt))
+                        DateTime recordDt = toSaveModel.DataTime;
+                        if (CheckIsPlanHour(QulityDataType.SCAuto, sampleDt, out recordDt))
                         {
                             autoData.UploadFlag = 0;
                         }
@@ -1436,7 +1436,7 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
                             autoData.UploadFlag = -1;
                         }
                         autoData.Rd_Data = toSaveModel.Data;
-                        autoData.Rd_DateTime = recodeDt;
+                        autoData.Rd_DateTime = recordDt;
                         autoData.Add();
                     }
                 }
@@ -1457,7 +1457,7 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
 
             if (this.DeviceType == En_DeviceType.ODMeasure)
             {
-                if ((int)toSaveModel.DataFlag == (int)EN_DataFlag.MeasureResult)
+                if (toSaveModel.DataFlag == EN_DataFlag.MeasureResult)
                 {
                     LastNConc = toSaveModel.Data;//记录最近一次的氨氮值
 
@@ -1478,7 +1478,7 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
                         measdata.Rd_ID = measdata.Add();
                     }
                 }
-                else if ((int)toSaveModel.DataFlag == (int)EN_DataFlag.CleanZero)
+                else if (toSaveModel.DataFlag == EN_DataFlag.CleanZero)
                 {
                     QualityData_Auto autoData = QualityData_Auto.GetLastQulityData(MeasureItemID, QulityDataType.ShuiAnaliysis, toSaveModel.DataTime);
 
@@ -1499,7 +1499,7 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
                         autoData.Add();
                     }
                 }
-                else if ((int)toSaveModel.DataFlag == (int)EN_DataFlag.StandardWater)
+                else if (toSaveModel.DataFlag == EN_DataFlag.StandardWater)
                 {
                     QualityData_Auto autoData = QualityData_Auto.GetLastQulityData(MeasureItemID, QulityDataType.SCAuto, toSaveModel.DataTime);
 
@@ -1520,7 +1520,7 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
                         autoData.Add();
                     }
                 }
-                else if ((int)toSaveModel.DataFlag == (int)EN_DataFlag.CalibrationPoint)
+                else if (toSaveModel.DataFlag == EN_DataFlag.CalibrationPoint)
                 {
                     QualityData_Auto autoData = QualityData_Auto.GetLastQulityData(MeasureItemID, QulityDataType.KDAuto, toSaveModel.DataTime);
 
@@ -1541,7 +1541,7 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
                         autoData.Add();
                     }
                 }
-                else if ((int)toSaveModel.DataFlag == (int)EN_DataFlag.Blank)
+                else if (toSaveModel.DataFlag == EN_DataFlag.Blank)
                 {
                     QualityData_Auto autoData = QualityData_Auto.GetLastQulityData(MeasureItemID, QulityDataType.ZeroAuto, toSaveModel.DataTime);
 
@@ -1562,7 +1562,7 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
                         autoData.Add();
                     }
                 }
-                else if ((int)toSaveModel.DataFlag == (int)EN_DataFlag.SpikeResult)
+                else if (toSaveModel.DataFlag == EN_DataFlag.SpikeResult)
                 {
                     object o = DbHelperSQL.GetSingle("Select Count(*) From MeasureRecovery Where [RD_DataTime]='" + toSaveModel.DataTime.ToString("yyyy-MM-dd HH:mm:ss") + "' And RD_ItemID='" + MeasureItemID + "'");
                     if (o != null && Convert.ToInt32(o) == 0)
@@ -1732,7 +1732,6 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
                 {
                     if (DeviceType == En_DeviceType.Ouman)
                     {
-                        byte orderFrom1 = (byte)orderFrom;
                         byte measureType;
                         if (work == State_i12001.Measuring || work == State_i12001.Measuring_IR)
                             measureType = 0x01;
@@ -1744,7 +1743,7 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
                             measureType = 0x04;
                         //写入控制流程请求
                         byte addr = CRC16.HexStrToByte(equipitem.Ei_addr);
-                        inBuffer = Protocol.GetCommandForSetRegist(addr, new byte[] { 0x00, 0x19 }, new byte[] { orderFrom1, measureType });
+                        inBuffer = Protocol.GetCommandForSetRegist(addr, new byte[] { 0x00, 0x19 }, new byte[] { (byte)orderFrom, measureType });
 
                         if (!FlowRetry(inBuffer, false, false, out outBuffer))
                         {
@@ -1869,12 +1868,12 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
         public string GetDeviceStateInfor()
         {
             PropertyInfo[] propertyInfoArray = typeof(MeasureDevice).GetProperties();
-            var pid = from field in propertyInfoArray
-                      where (InformationCode)Attribute.GetCustomAttribute(field, typeof(InformationCode)) != null
-                      select field;
+            var codedProperties = from property in propertyInfoArray
+                      where Attribute.GetCustomAttribute(property, typeof(InformationCode)) != null
+                      select property;
 
             StringBuilder sbInfo = new StringBuilder();
-            foreach (PropertyInfo p in pid)
+            foreach (PropertyInfo p in codedProperties)
             {
                 InformationCode ic = (InformationCode)Attribute.GetCustomAttribute(p, typeof(InformationCode));
                 if (ic.InforType == En_InforType.WorkState)
@@ -1904,12 +1903,12 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
         public string GetDeviceStateInforByCode(string stateCode)
         {
             PropertyInfo[] propertyInfoArray = typeof(MeasureDevice).GetProperties();
-            var pid = from field in propertyInfoArray
-                      where (InformationCode)Attribute.GetCustomAttribute(field, typeof(InformationCode)) != null
-                      select field;
+            var codedProperties = from property in propertyInfoArray
+                      where Attribute.GetCustomAttribute(property, typeof(InformationCode)) != null
+                      select property;
 
             StringBuilder sbInfo = new StringBuilder();
-            foreach (PropertyInfo p in pid)
+            foreach (PropertyInfo p in codedProperties)
             {
                 InformationCode ic = (InformationCode)Attribute.GetCustomAttribute(p, typeof(InformationCode));
                 if (ic.InforType == En_InforType.WorkState)
@@ -1941,12 +1940,12 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
         public string GetDeviceSettingInfor()
         {
             PropertyInfo[] propertyInfoArray = typeof(MeasureDevice).GetProperties();
-            var pid = from field in propertyInfoArray
-                      where (InformationCode)Attribute.GetCustomAttribute(field, typeof(InformationCode)) != null
-                      select field;
+            var codedProperties = from property in propertyInfoArray
+                      where Attribute.GetCustomAttribute(property, typeof(InformationCode)) != null
+                      select property;
 
             StringBuilder sbInfo = new StringBuilder();
-            foreach (PropertyInfo p in pid)
+            foreach (PropertyInfo p in codedProperties)
             {
                 InformationCode ic = (InformationCode)Attribute.GetCustomAttribute(p, typeof(InformationCode));
                 if (ic.InforType == En_InforType.Setting)
@@ -2077,10 +2076,10 @@ where Rd_DateTime < '{0}'  and UploadFlag >=0 and Rd_Type = {1} and Rd_ItemID={2
         {
             PropertyInfo[] propertyInfoArray = typeof(MeasureDevice).GetProperties();//提取属性方程
             /*提取含有特定特性的属性*/
-            var pid = from field in propertyInfoArray
-                      where (InformationCode)Attribute.GetCustomAttribute(field, typeof(InformationCode)) != null
-                      select field;
-            foreach (PropertyInfo p in pid)
+            var codedProperties = from property in propertyInfoArray
+                      where Attribute.GetCustomAttribute(property, typeof(InformationCode)) != null
+                      select property;
+            foreach (PropertyInfo p in codedProperties)
             {
                 InformationCode ic = (InformationCode)Attribute.GetCustomAttribute(p, typeof(InformationCode));
                 if (ic.InforCode == settingCode)

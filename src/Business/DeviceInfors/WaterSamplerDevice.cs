@@ -72,8 +72,8 @@ namespace Business.DeviceInfors
                         {
                             OnWaterSamplerRunMessages(this, new MsgEventArgs("留样器串口[" + SamplePort + "]写入" + BitConverter.ToString(btSend).Replace("-", " ")));
                             byte[] readbuffer;
-                            SerialPortResult portReuslt = PortFactories.GetInstance().PortToWork(SamplePort, btSend, true, out readbuffer);
-                            if (portReuslt == SerialPortResult.Success && readbuffer != null)
+                            SerialPortResult portResult = PortFactories.GetInstance().PortToWork(SamplePort, btSend, true, out readbuffer);
+                            if (portResult == SerialPortResult.Success && readbuffer != null)
                             {
                                 OnWaterSamplerRunMessages(this, new MsgEventArgs("留样器串口[" + SamplePort + "]读取" + BitConverter.ToString(readbuffer).Replace("-", " ")));
                                 if (readbuffer.Length == 2)
@@ -105,8 +105,8 @@ namespace Business.DeviceInfors
                     {
                         OnWaterSamplerRunMessages(this, new MsgEventArgs("留样器串口[" + SamplePort + "]写入" + BitConverter.ToString(btSend).Replace("-", " ")));
                         byte[] readbuffer;
-                        SerialPortResult portReuslt = PortFactories.GetInstance().PortToWork(SamplePort, btSend, true, out readbuffer);
-                        if (portReuslt == SerialPortResult.Success && readbuffer != null)
+                        SerialPortResult portResult = PortFactories.GetInstance().PortToWork(SamplePort, btSend, true, out readbuffer);
+                        if (portResult == SerialPortResult.Success && readbuffer != null)
                         {
                             OnWaterSamplerRunMessages(this, new MsgEventArgs("留样器串口[" + SamplePort + "]读取" + BitConverter.ToString(readbuffer).Replace("-", " ")));
                             if (readbuffer.Length == 2)
@@ -140,23 +140,23 @@ namespace Business.DeviceInfors
         {
             Task task = new Task(() =>
                 {
-                    string devaddr = SqliteConfig.GetConfig("SampleDevAddr");
-                    string itimeconfig = SqliteConfig.GetConfig("SampleLastTime");
+                    string devAddrConfig = SqliteConfig.GetConfig("SampleDevAddr");
+                    string lastTimeConfig = SqliteConfig.GetConfig("SampleLastTime");
                     string bottleconfig = SqliteConfig.GetConfig("SamleBottleCount");
                     string currentBottleNoconfig = SqliteConfig.GetConfig("SamleLastBottle");
-                    string jvolumnconfig = SqliteConfig.GetConfig("SampleVols");
+                    string sampleVolsConfig = SqliteConfig.GetConfig("SampleVols");
 
                     byte devAddr = 0x03;
-                    int ilastSecond = 10;
+                    int lastSecond = 10;
                     int bottleCount = 6;
                     int currentBottleNo = 1;
                     ushort sampleVols = 10;
 
-                    byte.TryParse(devaddr, out devAddr);
-                    int.TryParse(itimeconfig, out ilastSecond);
+                    byte.TryParse(devAddrConfig, out devAddr);
+                    int.TryParse(lastTimeConfig, out lastSecond);
                     int.TryParse(bottleconfig, out bottleCount);
                     int.TryParse(currentBottleNoconfig, out currentBottleNo);
-                    ushort.TryParse(jvolumnconfig, out sampleVols);
+                    ushort.TryParse(sampleVolsConfig, out sampleVols);
 
                     currentBottleNo = currentBottleNo + 1;
                     if (currentBottleNo > bottleCount)
@@ -193,7 +193,7 @@ namespace Business.DeviceInfors
                         }
                         else
                         {
-                            isSampleOk = DoWorkFlow(true, ilastSecond, devAddr, (byte)currentBottleNo);
+                            isSampleOk = DoWorkFlow(true, lastSecond, devAddr, (byte)currentBottleNo);
                         }
 
                         string sbOverContent = string.Format("留样器启动{0}：【{1}】瓶号[{2}]", isSampleOk ? "成功" : "失败", isSample ? "留样" : "排空", currentBottleNo);
@@ -225,10 +225,10 @@ namespace Business.DeviceInfors
 
         private bool DoWorkFlow(bool isLetOut,int lastSec,byte devAddr, byte bottleNO)
         {
-            int isLastSec = lastSec * 1000;
+            int lastMilliseconds = lastSec * 1000;
             if (isLetOut)
             {
-                isLastSec = Convert.ToInt32(isLastSec * 1.2);
+                lastMilliseconds = Convert.ToInt32(lastMilliseconds * 1.2);
             }
             bool isSampleOk = true;
             for (int i = 0; isSampleOk && i < 5;i++ )
@@ -242,7 +242,7 @@ namespace Business.DeviceInfors
                         isSampleOk = CtrlPump(devAddr, isLetOut ? DevAction.Right : DevAction.Left);
                         break;
                     case 2://延时X秒
-                        System.Threading.Thread.Sleep(isLastSec);
+                        System.Threading.Thread.Sleep(lastMilliseconds);
                         break;
                     case 3://停止蠕动泵X
                         isSampleOk=CtrlPump(devAddr,DevAction.Close);
@@ -282,12 +282,12 @@ namespace Business.DeviceInfors
             try
             {
                 OnWaterSamplerRunMessages(this, new MsgEventArgs("留样器串口[" + SamplePort + "]写入" + BitConverter.ToString(sendBuffer).Replace("-", " ")));
-                SerialPortResult portReuslt = PortFactories.GetInstance().PortToWork(SamplePort, sendBuffer, true, out readBuffer);
-                if (portReuslt == SerialPortResult.Success && readBuffer != null)
+                SerialPortResult portResult = PortFactories.GetInstance().PortToWork(SamplePort, sendBuffer, true, out readBuffer);
+                if (portResult == SerialPortResult.Success && readBuffer != null)
                 {
                     OnWaterSamplerRunMessages(this, new MsgEventArgs("留样器串口[" + SamplePort + "]读取" + BitConverter.ToString(readBuffer).Replace("-", " ")));
                 }
-                return portReuslt;
+                return portResult;
             }
             catch { return SerialPortResult.UnKnow; }
         }
@@ -326,8 +326,8 @@ namespace Business.DeviceInfors
             }
             byte[] btSend = protocal.GetCommand(devAddr, 0x06, data);
             byte[] readbuffer;
-            SerialPortResult portReuslt = this.SendAndRead(btSend, out readbuffer);
-            if (portReuslt == SerialPortResult.Success && protocal.CheckResponse(readbuffer))
+            SerialPortResult portResult = this.SendAndRead(btSend, out readbuffer);
+            if (portResult == SerialPortResult.Success && protocal.CheckResponse(readbuffer))
             {
                 if (readbuffer != null && readbuffer.Length == btSend.Length)
                 {
@@ -335,7 +335,7 @@ namespace Business.DeviceInfors
                     {
                         if (btSend[i] != readbuffer[i])
                         {
-                            portReuslt = SerialPortResult.UnKnow;
+                            portResult = SerialPortResult.UnKnow;
                             break;
                         }
                     }
@@ -343,9 +343,9 @@ namespace Business.DeviceInfors
             }
             else
             {
-                portReuslt = SerialPortResult.UnKnow;
+                portResult = SerialPortResult.UnKnow;
             }
-            return portReuslt == SerialPortResult.Success ? true : false;
+            return portResult == SerialPortResult.Success ? true : false;
         }
 
 
@@ -376,8 +376,8 @@ namespace Business.DeviceInfors
             }
             byte[] btSend = protocal.GetCommand(devAddr, 0x05, data);
             byte[] readbuffer;
-            SerialPortResult portReuslt = this.SendAndRead(btSend, out readbuffer);
-            if (portReuslt == SerialPortResult.Success && protocal.CheckResponse(readbuffer))
+            SerialPortResult portResult = this.SendAndRead(btSend, out readbuffer);
+            if (portResult == SerialPortResult.Success && protocal.CheckResponse(readbuffer))
             {
                 if (readbuffer != null && readbuffer.Length == btSend.Length)
                 {
@@ -385,7 +385,7 @@ namespace Business.DeviceInfors
                     {
                         if (btSend[i] != readbuffer[i])
                         {
-                            portReuslt = SerialPortResult.UnKnow;
+                            portResult = SerialPortResult.UnKnow;
                             break;
                         }
                     }
@@ -393,9 +393,9 @@ namespace Business.DeviceInfors
             }
             else
             {
-                portReuslt = SerialPortResult.UnKnow;
+                portResult = SerialPortResult.UnKnow;
             }
-            return portReuslt == SerialPortResult.Success ? true : false;
+            return portResult == SerialPortResult.Success ? true : false;
         }
 
         /// <summary>
@@ -414,8 +414,8 @@ namespace Business.DeviceInfors
             OnWaterSamplerRunMessages(this, new MsgEventArgs("控制留样器启动留样[" + sampleVols + "ml]"));
             byte[] btSend = protocal.GetCommand(devAddr, 6, lstData.ToArray());
             byte[] readbuffer;
-            SerialPortResult portReuslt = this.SendAndRead(btSend, out readbuffer);
-            if (portReuslt == SerialPortResult.Success && protocal.CheckResponse(readbuffer))
+            SerialPortResult portResult = this.SendAndRead(btSend, out readbuffer);
+            if (portResult == SerialPortResult.Success && protocal.CheckResponse(readbuffer))
             {
                 if (readbuffer != null && readbuffer.Length == btSend.Length)
                 {
@@ -423,7 +423,7 @@ namespace Business.DeviceInfors
                     {
                         if (btSend[i] != readbuffer[i])
                         {
-                            portReuslt = SerialPortResult.UnKnow;
+                            portResult = SerialPortResult.UnKnow;
                             break;
                         }
                     }
@@ -431,9 +431,9 @@ namespace Business.DeviceInfors
             }
             else
             {
-                portReuslt = SerialPortResult.UnKnow;
+                portResult = SerialPortResult.UnKnow;
             }
-            return portReuslt == SerialPortResult.Success ? true : false;
+            return portResult == SerialPortResult.Success ? true : false;
         }
 
         /// <summary>
@@ -451,8 +451,8 @@ namespace Business.DeviceInfors
             OnWaterSamplerRunMessages(this, new MsgEventArgs("控制留样器询问上次留样结果"));
             byte[] btSend = protocal.GetCommand(devAddr, 4, lstData.ToArray());
             byte[] readbuffer;
-            SerialPortResult portReuslt = this.SendAndRead(btSend, out readbuffer);
-            if (portReuslt == SerialPortResult.Success && protocal.CheckResponse(readbuffer))
+            SerialPortResult portResult = this.SendAndRead(btSend, out readbuffer);
+            if (portResult == SerialPortResult.Success && protocal.CheckResponse(readbuffer))
             {
                 if (readbuffer != null && readbuffer.Length > 0)
                 {

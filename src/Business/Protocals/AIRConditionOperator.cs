@@ -83,7 +83,7 @@ namespace Business.Protocals
             UInt16 hexsum = 0;
             foreach (byte b in contents)
             {
-                hexsum += (UInt16)b;
+                hexsum += b;
             }
             
             byte[] CHKSUM = BitConverter.GetBytes(hexsum).ToArray();
@@ -150,7 +150,7 @@ namespace Business.Protocals
             byte[] buffer = new byte[s.Length / 2];
             for (int i = 0; i < s.Length; i += 2)
             {
-                buffer[i / 2] = (byte)Convert.ToByte(s.Substring(i, 2), 16);
+                buffer[i / 2] = Convert.ToByte(s.Substring(i, 2), 16);
             }
             return buffer;
         }

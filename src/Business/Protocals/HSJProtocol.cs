@@ -357,8 +357,7 @@ namespace Business.Protocals
                 int hh = int.Parse(str.Substring(6, 2));
                 int mi = int.Parse(str.Substring(8, 2));
 
-                DateTime d = new DateTime(yy, mm, dd, hh, mi, 0);
-                return d;
+                return new DateTime(yy, mm, dd, hh, mi, 0);
             }
             catch
             {

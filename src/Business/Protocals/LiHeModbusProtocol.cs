@@ -150,7 +150,7 @@ namespace Business.Protocals
                     datetimes.RemoveRange(datetimes.Count - 2, 2);
                     datetimes.RemoveRange(0, 3);
 
-                    int num = datetimes.Count / 22;
+                    int recordCount = datetimes.Count / 22;
                     List<byte> one = new List<byte>();
                     int year = 0;
                     int mon = 0;
@@ -159,7 +159,7 @@ namespace Business.Protocals
                     int min = 0;
                     int sec = 0;
                     List<DisplayDataResult> list = new List<DisplayDataResult>();
-                    for (int i = 0; i < num; i++)
+                    for (int i = 0; i < recordCount; i++)
                     {
                         one = datetimes.Take(22).ToList<byte>();
                         datetimes.RemoveRange(0, 22);
@@ -373,8 +373,8 @@ namespace Business.Protocals
 
                 t1[1] = returnbytes[index++];
                 t1[0] = returnbytes[index++];
-                int v23 = BitConverter.ToInt16(t1, 0);
-                v1 = 0.05f * v23;
+                int rawV1 = BitConverter.ToInt16(t1, 0);
+                v1 = 0.05f * rawV1;
 
                 for (int i = 0; i < 4; i++)
                 {
@@ -395,8 +395,7 @@ namespace Business.Protocals
                 {
                     bytes[i] = returnbytes[i + 3];
                 }
-                string str = Encoding.UTF8.GetString(bytes);
-                return str;
+                return Encoding.UTF8.GetString(bytes);
             }
 
             return string.Empty;

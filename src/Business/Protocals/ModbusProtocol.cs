@@ -68,9 +68,9 @@ namespace Business.Protocals
             }
             byte High;
             byte Low;
-            CRC16.CalculateCRC(data, data.Length - 2, out Low, out High);
+            CRC16.CalculateCRC(data, data.Length - 2, out High, out Low);
 
-            if (Low == data[data.Length - 1] && High == data[data.Length - 2])
+            if (High == data[data.Length - 1] && Low == data[data.Length - 2])
             {
                 return true;
             }
@@ -105,7 +105,7 @@ namespace Business.Protocals
         /// <returns></returns>
         public DBUtility.DisplayDataResult[] OCRData(byte[] returnbytes)
         {
-            if (returnbytes.Length >= 3 && returnbytes[1] == (byte)0x03 && returnbytes[2] >= 0x04
+            if (returnbytes.Length >= 3 && returnbytes[1] == 0x03 && returnbytes[2] >= 0x04
                 && returnbytes.Length >= 3 + returnbytes[2])
             {
                 List<DisplayDataResult> list = new List<DisplayDataResult>();
@@ -245,7 +245,7 @@ namespace Business.Protocals
         /// <returns></returns>
         public bool OCRResult(byte[] returnbytes)
         {
-            if (returnbytes.Length >= 2 && (returnbytes[1] == (byte)0x06 || returnbytes[1] == (byte)0x10))
+            if (returnbytes.Length >= 2 && (returnbytes[1] == 0x06 || returnbytes[1] == 0x10))
             {
                 return true;
             }
@@ -264,7 +264,7 @@ namespace Business.Protocals
         public byte[] GetCommandForData(EquipItem item)
         {
             //指令码
-            byte Order = (byte)0x03;
+            byte Order = 0x03;
             //从机地址
             byte Address = CRC16.HexStrToByte(item.Ei_addr);
             //寄存器起始地址
@@ -314,7 +314,7 @@ namespace Business.Protocals
         public byte[] GetCommandForSetRegist(byte address, byte[] registStart, byte[] value)
         {
             //指令码
-            byte Order = (byte)0x06;
+            byte Order = 0x06;
 
             this.list_command.Clear();
             this.list_command.Add(address);
