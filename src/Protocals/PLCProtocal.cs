@@ -27,9 +27,9 @@ namespace Business.Protocals
             list_command.Add(0x00);
             list_command.Add(0x00);
             byte crc_h, crc_l;
-            CRC16.CalculateCRC(list_command.ToArray(), list_command.Count, out crc_l, out crc_h);
-            list_command.Add(crc_h);
+            CRC16.CalculateCRC(list_command.ToArray(), list_command.Count, out crc_h, out crc_l);
             list_command.Add(crc_l);
+            list_command.Add(crc_h);
             return list_command.ToArray();
         }
 
@@ -40,7 +40,7 @@ namespace Business.Protocals
             list_command.Add(Convert.ToByte(EletricDeviceOrders.OperateValve));
 
             list_command.AddRange(BitConverter.GetBytes(ValveAddr).Reverse().ToArray());
-            if ((isOpen))
+            if (isOpen)
             {               
                 list_command.AddRange(this.ValveOpen);
             }
@@ -49,9 +49,9 @@ namespace Business.Protocals
                 list_command.AddRange(this.ValveClose);
             }
             byte crc_h, crc_l;
-            CRC16.CalculateCRC(list_command.ToArray(), list_command.Count, out crc_l, out crc_h);
-            list_command.Add(crc_h);
+            CRC16.CalculateCRC(list_command.ToArray(), list_command.Count, out crc_h, out crc_l);
             list_command.Add(crc_l);
+            list_command.Add(crc_h);
             return list_command.ToArray();
         }
 
@@ -66,9 +66,9 @@ namespace Business.Protocals
             list_command.Add(0x00);
             list_command.Add(0x01);
             byte crc_h, crc_l;
-            CRC16.CalculateCRC(list_command.ToArray(), list_command.Count, out crc_l, out crc_h);
-            list_command.Add(crc_h);
+            CRC16.CalculateCRC(list_command.ToArray(), list_command.Count, out crc_h, out crc_l);
             list_command.Add(crc_l);
+            list_command.Add(crc_h);
             return list_command.ToArray();
         }
 
@@ -82,9 +82,9 @@ namespace Business.Protocals
             list_command.Add(0x00);
             list_command.Add(0x01);
             byte crc_h, crc_l;
-            CRC16.CalculateCRC(list_command.ToArray(), list_command.Count, out crc_l, out crc_h);
-            list_command.Add(crc_h);
+            CRC16.CalculateCRC(list_command.ToArray(), list_command.Count, out crc_h, out crc_l);
             list_command.Add(crc_l);
+            list_command.Add(crc_h);
             return list_command.ToArray();
         }
 
@@ -97,9 +97,9 @@ namespace Business.Protocals
             list_command.Add(0x00);
             list_command.Add(0x01);
             byte crc_h, crc_l;
-            CRC16.CalculateCRC(list_command.ToArray(), list_command.Count, out crc_l, out crc_h);
-            list_command.Add(crc_h);
+            CRC16.CalculateCRC(list_command.ToArray(), list_command.Count, out crc_h, out crc_l);
             list_command.Add(crc_l);
+            list_command.Add(crc_h);
             return list_command.ToArray();
         }
 
@@ -112,9 +112,9 @@ namespace Business.Protocals
             list_command.Add(0x00);
             list_command.Add(0x02);
             byte crc_h, crc_l;
-            CRC16.CalculateCRC(list_command.ToArray(), list_command.Count, out crc_l, out crc_h);
-            list_command.Add(crc_h);
+            CRC16.CalculateCRC(list_command.ToArray(), list_command.Count, out crc_h, out crc_l);
             list_command.Add(crc_l);
+            list_command.Add(crc_h);
             return list_command.ToArray();
         }
 
@@ -128,14 +128,14 @@ namespace Business.Protocals
                 return result;
             }
             byte crc_h, crc_l;
-            CRC16.CalculateCRC(data, data.Length - 2, out crc_l, out crc_h);
-            if (crc_l != data[data.Length - 1] || crc_h != data[data.Length - 2])
+            CRC16.CalculateCRC(data, data.Length - 2, out crc_h, out crc_l);
+            if (crc_h != data[data.Length - 1] || crc_l != data[data.Length - 2])
             {
                 result.IsSuccess = false;
                 result.Message = "指令校验错误：" + BitConverter.ToString(data);
                 return result;
             }
-            if (data[1] != 0x01 && data[1] != 0x05 && data[1] != 0x02 && data[1] != 0x03 && data[1] != 0x04)
+            if (data[1] != (byte)EletricDeviceOrders.ReadValve && data[1] != (byte)EletricDeviceOrders.OperateValve && data[1] != (byte)EletricDeviceOrders.ReadSignal && data[1] != (byte)EletricDeviceOrders.ReadRegister && data[1] != (byte)EletricDeviceOrders.ReadMeter)
             {
                 result.IsSuccess = false;
                 result.Message = "指令命令不在范围内：" + BitConverter.ToString(data);
@@ -144,12 +144,12 @@ namespace Business.Protocals
 
             result.IsSuccess = true;
 
-            if (data[1] == 0x02)
+            if (data[1] == (byte)EletricDeviceOrders.ReadSignal)
             {
                 result.IsOpen = data[3] == 0x01;
                 result.Message = "读取信号位成功：" + (result.IsOpen ? "[有信号]" : "[无信号]");
             }
-            else if (data[1] == 0x05)
+            else if (data[1] == (byte)EletricDeviceOrders.OperateValve)
             {
                 if (data[4] == 0xff && data[5] == 0x00)
                 {
@@ -157,12 +157,12 @@ namespace Business.Protocals
                 }
                 result.Message = "操作阀、泵成功：" + (result.IsOpen ? "[开启]" : "[关闭]");
             }
-            else if (data[1] == 0x01)
+            else if (data[1] == (byte)EletricDeviceOrders.ReadValve)
             {
                 result.IsOpen = data[3] == 0x01;
                 result.Message = "读取阀、泵状态成功：" + (result.IsOpen ? "[开启]" : "[关闭]");
             }
-            else if (data[1] == 0x04 || data[1] == 0x03)
+            else if (data[1] == (byte)EletricDeviceOrders.ReadMeter || data[1] == (byte)EletricDeviceOrders.ReadRegister)
             {
                 result.Result = data.Skip(3).Reverse().Skip(2).Reverse().ToArray();
                 result.Message = "读取数据成功：" + BitConverter.ToString(result.Result).Replace('-', ' ');

@@ -84,7 +84,7 @@ namespace Business.DeviceInfors.PLC
             else
             {
                 OnFlowState("PLC流程执行中发生异常", -1, MeasureFlowExtral.Exception, FlowState.Notice);
-                RunDefindExtralFlow(MeasureFlowExtral.CleanBothFlow);
+                RunDefinedExtralFlow(MeasureFlowExtral.CleanBothFlow);
                 OnFlowState("PLC流程执行因异常结束", -1, MeasureFlowExtral.End, FlowState.Notice);
                 return false;
             }
@@ -97,15 +97,14 @@ namespace Business.DeviceInfors.PLC
             {
                 //初始化计数
                 int nextIndex = 0;
-                bool flag = true;
+                bool isOk = true;
                 //开始执行测量流程，直到流程结束
                 if (MeasureFlowSet.GetInstance().MeasureFlowCnt == 0)
                 {
                     OnFlowMessage(this, new MsgEventArgs("当前测量流程未进行配置"));
-                    flag = false;
+                    isOk = false;
                 }else
                 {
-                    int allMeasureFlow = MeasureFlowSet.GetInstance().MeasureFlowCnt;
                     MeasureFlowItem[] lastMeasureArray = MeasureFlowSet.GetInstance().GetNextMeasureFlow(nextIndex);
                     MeasureFlowItem lastMeasureItem = null;
                     while (lastMeasureArray != null && lastMeasureArray.Length > 0)
@@ -141,7 +140,7 @@ namespace Business.DeviceInfors.PLC
                             OnFlowState(lastMeasureItem.FlowStep.FlowStepName, ++nextIndex, extral, FlowState.Start);
                             if (!FlowStepControl.GetInstance().ExcuteFlowStep(lastMeasureItem.FlowStep))
                             {
-                                flag = false;
+                                isOk = false;
                                 OnFlowMessage(this, new MsgEventArgs("【" + lastMeasureItem.FlowStep.FlowStepName + "】执行失败"));
                                 break;
                             }
@@ -156,7 +155,7 @@ namespace Business.DeviceInfors.PLC
                     }
                 }
               
-                return flag;
+                return isOk;
             }
             catch
             {
@@ -168,7 +167,7 @@ namespace Business.DeviceInfors.PLC
         /// 执行自定义的额外流程
         /// </summary>
         /// <param name="flowExtral"></param>
-        public void RunDefindExtralFlow(MeasureFlowExtral flowExtral)
+        public void RunDefinedExtralFlow(MeasureFlowExtral flowExtral)
         {
             WorkFlowStepRunner stepFlow = new WorkFlowStepRunner();
             stepFlow.RunStep = FlowConfigs.GetDefinedExtralStep(flowExtral);

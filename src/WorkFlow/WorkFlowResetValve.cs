@@ -14,7 +14,7 @@ namespace Business.DeviceInfors.PLC
         #region 静态属性
         #region 静态字段
         //查锁
-        static ReaderWriterLockSlim LookListState = new ReaderWriterLockSlim();
+        static ReaderWriterLockSlim LockListState = new ReaderWriterLockSlim();
         #endregion
         #endregion
         #region 静态事件

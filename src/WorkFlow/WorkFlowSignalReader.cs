@@ -20,7 +20,7 @@ namespace Business.DeviceInfors.PLC
         
         #endregion
         #region 字段
-        short valveNumber;
+        short signalNumber;
         byte plcAddress;
         string portName;
         bool state = false; //表示关闭
@@ -30,7 +30,7 @@ namespace Business.DeviceInfors.PLC
         {
             if (EletricStateChange != null)
             {
-                EletricStateChange(EletricDeviceType.Signal,"S" + valveNumber.ToString(), valveNumber, state, 0);
+                EletricStateChange(EletricDeviceType.Signal,"S" + signalNumber.ToString(), signalNumber, state, 0);
             }
         }
         public bool SignalIsOpen
@@ -53,13 +53,13 @@ namespace Business.DeviceInfors.PLC
         /// <summary>
         /// 设置信号读取参数
         /// </summary>
-        /// <param name="valveNumber"></param> ///
+        /// <param name="signalNumber"></param> ///
        
-        public void SetParam(short valveNumber)
+        public void SetParam(short signalNumber)
         {
             if (isRun)
                 return;
-            this.valveNumber = valveNumber;
+            this.signalNumber = signalNumber;
         }
         #endregion
 
@@ -73,10 +73,10 @@ namespace Business.DeviceInfors.PLC
             try
             {
                 this.isRun = true;
-                byte[] queryCmd = protocal.GetReadSignalCmd(plcAddress, valveNumber);
+                byte[] queryCmd = protocal.GetReadSignalCmd(plcAddress, signalNumber);
                 if (queryCmd != null)
                 {
-                    OnFlowMessage(this, new MsgEventArgs("准备读取信号位#" + valveNumber + "状态,指令为[" + BitConverter.ToString(queryCmd) + "]"));
+                    OnFlowMessage(this, new MsgEventArgs("准备读取信号位#" + signalNumber + "状态,指令为[" + BitConverter.ToString(queryCmd) + "]"));
                     byte[] response = null;
                     Protocals.ExeResult exeResult = PortToCommand(portName, queryCmd, true, out response);
                     if (response != null)

@@ -52,8 +52,7 @@ namespace Business.DeviceInfors.PLC
                 if (_RunStep != null && _RunStep.AutoID > 0)
                 {
                     OnFlowMessage(this, new MsgEventArgs("开始" + flowName));
-                    bool flag =  stepFlow.ExcuteFlowStep(_RunStep);
-                    return flag;
+                    return stepFlow.ExcuteFlowStep(_RunStep);
                 }
                 else
                 {

@@ -18,7 +18,7 @@ namespace Business.DeviceInfors.PLC
         //阀开关状态
         public static Dictionary<int, bool> ValveListState = new Dictionary<int, bool>();
         //查锁
-        static ReaderWriterLockSlim LookListState = new ReaderWriterLockSlim();
+        static ReaderWriterLockSlim LockListState = new ReaderWriterLockSlim();
         #endregion
         #endregion
         
@@ -33,7 +33,7 @@ namespace Business.DeviceInfors.PLC
         /// <param name="isOpen"></param>
         public void PushValveState(int address, bool isOpen)
         {
-            LookListState.EnterWriteLock();
+            LockListState.EnterWriteLock();
             try
             {
                 if (ValveListState.Keys.Contains(address))
@@ -47,7 +47,7 @@ namespace Business.DeviceInfors.PLC
             }
             finally
             {
-                LookListState.ExitWriteLock();
+                LockListState.ExitWriteLock();
             }
         }
         /// <summary>
@@ -57,7 +57,7 @@ namespace Business.DeviceInfors.PLC
         /// <returns></returns>
         public bool PullValveState(int address)
         {
-            LookListState.EnterReadLock();
+            LockListState.EnterReadLock();
             try
             {
                 if(ValveListState.Keys.Contains(address))
@@ -68,7 +68,7 @@ namespace Business.DeviceInfors.PLC
             }
             finally
             {
-                LookListState.ExitReadLock();
+                LockListState.ExitReadLock();
             }
         }
         #endregion

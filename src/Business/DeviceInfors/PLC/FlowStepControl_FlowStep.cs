@@ -51,7 +51,7 @@ namespace Business.DeviceInfors.PLC
         #endregion
 
         #region 读取开关变量
-        private WorkFlowSignalReader singleFlow;
+        private WorkFlowSignalReader signalReader;
         #endregion
         #region 读取设备数据
         private WorkFlowReadDataOperater dataReadFlow;
@@ -95,8 +95,8 @@ namespace Business.DeviceInfors.PLC
             #endregion
             
             #region 读取开关变量
-                singleFlow = (WorkFlowSignalReader)GloabArgs.SignalReader.Copy();
-                singleFlow.FlowMessage += new MsgEventHandler(OnFlowMessage);
+                signalReader = (WorkFlowSignalReader)GloabArgs.SignalReader.Copy();
+                signalReader.FlowMessage += new MsgEventHandler(OnFlowMessage);
             #endregion
 
             #region 读取阀门信息
@@ -433,16 +433,16 @@ namespace Business.DeviceInfors.PLC
             //信号置为真阻塞
             if (isSignalToDo)
             {
-                singleFlow.SetParam((short)step.FlowStepLasted);
+                signalReader.SetParam((short)step.FlowStepLasted);
 
                 //信号反馈为真才算成功
                 bool isOpen=false;
                 while (!isOpen)
                 {
                     //启动
-                    singleFlow.SetRun();
+                    signalReader.SetRun();
                     //检查
-                    isOpen= singleFlow.SignalIsOpen;
+                    isOpen= signalReader.SignalIsOpen;
 
                     //循环等待信号时间
                     Thread.Sleep(1* 3000);
@@ -455,7 +455,7 @@ namespace Business.DeviceInfors.PLC
             }
             else
             {
-                singleFlow.SetParam((short)step.FlowStepLasted);
+                signalReader.SetParam((short)step.FlowStepLasted);
 
                 //信号反馈默认为真才算成功
                 bool isresult = false;
@@ -481,9 +481,9 @@ namespace Business.DeviceInfors.PLC
                  do
                  {
                      //启动
-                     singleFlow.SetRun();
+                     signalReader.SetRun();
                      //检查
-                     isOpen = singleFlow.SignalIsOpen;
+                     isOpen = signalReader.SignalIsOpen;
 
                      //直到检查到打开状态下可以执行下一步
                      if (isOpen)
@@ -505,7 +505,7 @@ namespace Business.DeviceInfors.PLC
             }
         }
         #endregion
-        private bool DoStepOperate(string args, FlowBoardType type, bool isLeftStep)
+        private bool DoStepOperate(string args, FlowBoardType type, bool isOpen)
         {
             string[] arguments = args.Split(new char[] { '+' });
             bool isOk = true;
@@ -516,7 +516,7 @@ namespace Business.DeviceInfors.PLC
                 {
                     addr = byte.Parse(item.Substring(1));
 
-                    isOk = this.DoValveOperate(addr,  isLeftStep, type);
+                    isOk = this.DoValveOperate(addr,  isOpen, type);
 
                     //每个修改操作失败，必须全部重新操作，已保证下次执行不发生错误
                     if (isOk == false)
