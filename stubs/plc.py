@@ -4,7 +4,7 @@ Coils are the valves and pumps: fc 05 switches one (the request is echoed), fc 0
 Discrete inputs are the signals: fc 02 reads one from the JSON map, re-read on each request, so a test or a run can
 raise a signal while a flow waits for it. Map: {"inputs": {"4": 1}, "coils": {"6": 1}} ("coils" is the state at start).
 The PLC program's reset frame (fc 00, `A 00 00 01 00 02 00 00 crc`) switches every coil off and is answered
-`A 05 00 00 00 00 crc` (notes/plc.md J5). Frames with a bad CRC or for another slave get no answer.
+`A 05 00 00 00 00 crc`. Frames with a bad CRC or for another slave get no answer.
 Prints what it did: "plc coil 3 on", "plc read input 4 off", "plc reset".
 
 usage: python3 plc.py LINK=ADDRESS[:MAP.json] [LINK=ADDRESS[:MAP.json] ...]

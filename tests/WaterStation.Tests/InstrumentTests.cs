@@ -104,7 +104,7 @@ namespace WaterStation.Tests
 
         #endregion
 
-        /// <summary>作业3：各协议轮询入库，DataSampled；CRC错误的返回不入库且连接异常</summary>
+        /// <summary>各协议轮询入库，DataSampled；CRC错误的返回不入库且连接异常</summary>
         [Fact]
         public void PollAndStore()
         {
@@ -166,7 +166,7 @@ namespace WaterStation.Tests
             }
         }
 
-        /// <summary>作业4：Ouman 状态、设置、运行日志、加标回收入库</summary>
+        /// <summary>Ouman 状态、设置、运行日志、加标回收入库</summary>
         [Fact]
         public void AnalyserStateLogAndRecovery()
         {
@@ -201,7 +201,7 @@ namespace WaterStation.Tests
             }
         }
 
-        /// <summary>作业5：StartDevToDo 的启动帧到达仪器，运行日志记录结果</summary>
+        /// <summary>StartDevToDo 的启动帧到达仪器，运行日志记录结果</summary>
         [Fact]
         public void StartDevice()
         {
@@ -250,7 +250,7 @@ namespace WaterStation.Tests
             }
         }
 
-        /// <summary>作业6：读取、同步仪器时钟</summary>
+        /// <summary>读取、同步仪器时钟</summary>
         [Fact]
         public void DeviceClock()
         {
@@ -266,7 +266,7 @@ namespace WaterStation.Tests
             }
         }
 
-        /// <summary>作业7：上报仪器状态与设置，修改设置（ODMeasure）</summary>
+        /// <summary>上报仪器状态与设置，修改设置（ODMeasure）</summary>
         [Fact]
         public void ReportAndChangeSettings()
         {
@@ -297,7 +297,7 @@ namespace WaterStation.Tests
             }
         }
 
-        /// <summary>作业8：控制仪器模块的帧</summary>
+        /// <summary>控制仪器模块的帧</summary>
         [Fact]
         public void ControlModule()
         {
@@ -313,7 +313,7 @@ namespace WaterStation.Tests
             }
         }
 
-        /// <summary>作业18：留样器留样、排空、AA命令</summary>
+        /// <summary>留样器留样、排空、AA命令</summary>
         [Fact]
         public void WaterSampler()
         {

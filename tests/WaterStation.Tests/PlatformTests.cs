@@ -15,7 +15,7 @@ using Xunit;
 namespace WaterStation.Tests
 {
     /// <summary>
-    /// HJ 212 平台链路与平台命令（issue 5）：站点连到 stubs/hj212platform.py
+    /// HJ 212 平台链路与平台命令：站点连到 stubs/hj212platform.py
     /// </summary>
     public class PlatformTests
     {
@@ -116,7 +116,7 @@ namespace WaterStation.Tests
         }
 
         /// <summary>
-        /// 作业19：启动后连接平台、发出2081；定时上传的2011/2061/2062/2065/2066所用的同一组构造（CP为空）带出存储的记录
+        /// 启动后连接平台、发出2081；定时上传的2011/2061/2062/2065/2066所用的同一组构造（CP为空）带出存储的记录
         /// </summary>
         [Fact]
         public void StartSendsNoticeAndPeriodicPacketsCarryStoredRows()
@@ -158,7 +158,7 @@ namespace WaterStation.Tests
         }
 
         /// <summary>
-        /// 作业20：各手动上传发出对应报文并标记已上传；指定整点的2011取该整点的值
+        /// 各手动上传发出对应报文并标记已上传；指定整点的2011取该整点的值
         /// </summary>
         [Fact]
         public void ManualUploadsSendTheirPacketAndMarkTheRow()
@@ -197,7 +197,7 @@ namespace WaterStation.Tests
         }
 
         /// <summary>
-        /// 作业21：需要应答的命令：9011、应答（同QN同CN）、9012
+        /// 需要应答的命令：9011、应答（同QN同CN）、9012
         /// </summary>
         [Fact]
         public void CommandsWithReplyGetAckReplyAndResult()
@@ -239,7 +239,7 @@ namespace WaterStation.Tests
         }
 
         /// <summary>
-        /// 作业21：不需要应答的命令：9011、9012带执行结果及可见的效果；参数缺失答InvalidValue；
+        /// 不需要应答的命令：9011、9012带执行结果及可见的效果；参数缺失答InvalidValue；
         /// 执行时抛出异常的命令不影响其后的命令
         /// </summary>
         [Fact]
@@ -287,7 +287,7 @@ namespace WaterStation.Tests
         }
 
         /// <summary>
-        /// 作业19：发送出错后重新连接；旧连接随后关闭，新连接照常收到平台数据
+        /// 发送出错后重新连接；旧连接随后关闭，新连接照常收到平台数据
         /// </summary>
         [Fact]
         public void ReconnectAfterSendErrorKeepsTheNewConnection()
@@ -316,7 +316,7 @@ namespace WaterStation.Tests
         }
 
         /// <summary>
-        /// 作业22：CN 1015 经操作系统时钟替身设置站点时间（不改真实时钟）
+        /// CN 1015 经操作系统时钟替身设置站点时间（不改真实时钟）
         /// </summary>
         [Fact]
         public void Command1015SetsTheClockThroughTheStandIn()
@@ -340,7 +340,7 @@ namespace WaterStation.Tests
         }
 
         /// <summary>
-        /// 作业2：CN 3045 停止站点调度
+        /// CN 3045 停止站点调度
         /// </summary>
         [Fact]
         public void Command3045StopsTheScheduler()

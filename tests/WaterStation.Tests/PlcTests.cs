@@ -88,7 +88,7 @@ namespace WaterStation.Tests
         #endregion
 
         /// <summary>
-        /// 9. 调度：本小时的测量计划启动其仪器；周期、整点、清洗、除藻流程到时启动；清洗间隔天数不被上次运行日覆盖
+        /// 调度：本小时的测量计划启动其仪器；周期、整点、清洗、除藻流程到时启动；清洗间隔天数不被上次运行日覆盖
         /// </summary>
         [Fact]
         public void SchedulerStartsDuePlanAndFlows()
@@ -153,7 +153,7 @@ namespace WaterStation.Tests
         }
 
         /// <summary>
-        /// 10. 流程集：父步骤（叶子+等待信号）、数据判定依次驱动阀门并写运行日志；数据超范围时走失败流程（清洗）
+        /// 流程集：父步骤（叶子+等待信号）、数据判定依次驱动阀门并写运行日志；数据超范围时走失败流程（清洗）
         /// </summary>
         [Fact]
         public void FlowSetDrivesValvesWaitsForSignalAndFailsOutOfRange()
@@ -203,7 +203,7 @@ namespace WaterStation.Tests
         }
 
         /// <summary>
-        /// 11. StopPLC中止运行中的流程：PLC空闲、记录中止日志、工作状态改变（忙、闲）
+        /// StopPLC中止运行中的流程：PLC空闲、记录中止日志、工作状态改变（忙、闲）
         /// </summary>
         [Fact]
         public void StopPLCStopsRunningFlow()
@@ -244,7 +244,7 @@ namespace WaterStation.Tests
         }
 
         /// <summary>
-        /// 12. ControlPLCDevice（CN 3058/3059）按RegisterSettings开关对应线圈
+        /// ControlPLCDevice（CN 3058/3059）按RegisterSettings开关对应线圈
         /// </summary>
         [Fact]
         public void ControlPLCDeviceSwitchesCoilFromRegisterSettings()
@@ -272,7 +272,7 @@ namespace WaterStation.Tests
         }
 
         /// <summary>
-        /// 13. InitEletricState（启动时）读取阀门和信号状态
+        /// InitEletricState（启动时）读取阀门和信号状态
         /// </summary>
         [Fact]
         public void InitEletricStateReadsValvesAndSignals()
@@ -321,7 +321,7 @@ namespace WaterStation.Tests
         }
 
         /// <summary>
-        /// 14. SetPLCRunMode进入/退出维护状态；CN 3048–3054运行配置的步骤，CN 3055/3060–3066设置步骤时长
+        /// SetPLCRunMode进入/退出维护状态；CN 3048–3054运行配置的步骤，CN 3055/3060–3066设置步骤时长
         /// </summary>
         [Fact]
         public void RunModeAndFlowItemCommands()
@@ -359,7 +359,7 @@ namespace WaterStation.Tests
         }
 
         /// <summary>
-        /// 16. 环境数据线程读取模数模块和电表，保存EquipInfoData，PullData返回数值
+        /// 环境数据线程读取模数模块和电表，保存EquipInfoData，PullData返回数值
         /// </summary>
         [Fact]
         public void EnvirInforThreadReadsStoresAndPushesSensors()
@@ -390,7 +390,7 @@ namespace WaterStation.Tests
         }
 
         /// <summary>
-        /// 17. 空调：运行状态、遥测量、告警，开关机，设定温度
+        /// 空调：运行状态、遥测量、告警，开关机，设定温度
         /// </summary>
         [Fact]
         public void AirConditionerReportsSwitchesAndSetsTemperature()
