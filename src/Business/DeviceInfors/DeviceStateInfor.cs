@@ -129,7 +129,7 @@ namespace Business.DeviceInfors
             }
             catch
             {
-                return null;
+                return new List<DeviceStateInfor>();
             }
         }
         public void AddToCache()

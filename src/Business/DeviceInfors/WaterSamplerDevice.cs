@@ -146,17 +146,18 @@ namespace Business.DeviceInfors
                     string currentBottleNoconfig = SqliteConfig.GetConfig("SamleLastBottle");
                     string sampleVolsConfig = SqliteConfig.GetConfig("SampleVols");
 
-                    byte devAddr = 0x03;
-                    int lastSecond = 10;
-                    int bottleCount = 6;
+                    byte devAddr;
+                    int lastSecond;
+                    int bottleCount;
                     int currentBottleNo = 1;
-                    ushort sampleVols = 10;
+                    ushort sampleVols;
 
-                    byte.TryParse(devAddrConfig, out devAddr);
-                    int.TryParse(lastTimeConfig, out lastSecond);
-                    int.TryParse(bottleconfig, out bottleCount);
+                    //配置缺失或非数字时使用默认值
+                    if (!byte.TryParse(devAddrConfig, out devAddr)) devAddr = 0x03;
+                    if (!int.TryParse(lastTimeConfig, out lastSecond)) lastSecond = 10;
+                    if (!int.TryParse(bottleconfig, out bottleCount)) bottleCount = 6;
                     int.TryParse(currentBottleNoconfig, out currentBottleNo);
-                    ushort.TryParse(sampleVolsConfig, out sampleVols);
+                    if (!ushort.TryParse(sampleVolsConfig, out sampleVols)) sampleVols = 10;
 
                     currentBottleNo = currentBottleNo + 1;
                     if (currentBottleNo > bottleCount)

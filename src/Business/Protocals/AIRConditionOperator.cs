@@ -21,7 +21,7 @@ namespace Business.Protocals
             {
                 lock (LockObj)
                 {
-                    return (AIRConditionRunState)_RunState.Clone();
+                    return _RunState == null ? null : (AIRConditionRunState)_RunState.Clone();
                 }
             }
             private set
@@ -373,7 +373,7 @@ namespace Business.Protocals
         private ProtocalCheckResult CheckResponse(byte[] buffer)
         {
             ProtocalCheckResult checkResult = new ProtocalCheckResult();
-            if (buffer[0] != HEAD_BYTE && buffer[buffer.Length - 1] != END_BYTE) //数据帧标记
+            if (buffer[0] != HEAD_BYTE || buffer[buffer.Length - 1] != END_BYTE) //数据帧标记
             {
                 checkResult.WarningMessage = "头部校验或尾部校验错误";
                 return checkResult;
@@ -582,7 +582,7 @@ namespace Business.Protocals
                 }
                 else if (tempValue is int)
                 {
-                    chValue = ((int)tempValue) + " ℃";
+                    chValue = ((int)tempValue) + (chName.IndexOf("温度") >= 0 ? " ℃" : (chName.IndexOf("电压") >= 0 ? " V" : " A"));
                 }
                 sb.Append(string.Format(toFix, chName, chValue));
             }

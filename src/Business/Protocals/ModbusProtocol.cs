@@ -221,7 +221,7 @@ namespace Business.Protocals
             List<float> lf = listF.Where(x => x > 0.0000001 && x < 100000f).OrderBy(x => x).ToList();
             if (lf.Count > 0)
             {
-                float vv = lf.SingleOrDefault(x => x > 0.0001 && x < 1000f);
+                float vv = lf.FirstOrDefault(x => x > 0.0001 && x < 1000f);
                 if (vv != 0f)
                 {
                     return vv;
