@@ -176,6 +176,7 @@ namespace Business
                             }
                             catch (Exception ex)
                             {
+                                result = false;
                                 this.InsertChangeLog(dev.MeasureItemID.ToString(), string.Format(this.regLogFormat, OrderFromStr, worktype, string.Concat("发生异常：", ex.Message)));
                             }
                         }
@@ -377,9 +378,10 @@ namespace Business
             {
                 lock (this.LockSys)
                 {
-                    int result = 4;
+                    int result;
                     var interval_str = Common.SqliteConfig.GetConfig("RunIntervalHours");
-                    int.TryParse(interval_str, out result);
+                    //配置缺失或非数字时默认4小时
+                    if (!int.TryParse(interval_str, out result)) result = 4;
                     return result;
                 }
             }
@@ -724,11 +726,17 @@ namespace Business
                     return;
                 }
                 this.Devs_Lock.EnterReadLock();
-                foreach (var dev in this.Lst_MeasureDevice)
+                try
                 {
-                    dev.Start();
+                    foreach (var dev in this.Lst_MeasureDevice)
+                    {
+                        dev.Start();
+                    }
                 }
-                this.Devs_Lock.ExitReadLock();
+                finally
+                {
+                    this.Devs_Lock.ExitReadLock();
+                }
 
                 this.thrd = new Thread(new ThreadStart(MainProduce));
                 this.thrd.Start();
@@ -768,7 +776,7 @@ namespace Business
         public string GetStationRunState()
         {
             StringBuilder sb = new StringBuilder();
-            sb.Append(string.Concat("PolId=w00000,","i22001-Info=", (int)this.StationRunState, ",i22002-Info=", (int)this.StationUserState, ",i12003-Info=", (int)this.StationConnectState));
+            sb.Append(string.Concat("PolId=w00000,","i22001-Info=", (int)this.StationRunState, ",i22002-Info=", (int)this.StationUserState, ",i22003-Info=", (int)this.StationConnectState));
             return sb.ToString();
         }
 
@@ -1343,7 +1351,11 @@ namespace Business
                             this.LastStartSampler = DateTime.MinValue;
                         }
                     }
-                    catch { }
+                    catch
+                    {
+                        //检查出错时不再重复检查
+                        this.LastStartSampler = DateTime.MinValue;
+                    }
                 }
                 #endregion
                 TaskCheckCount++;
