@@ -144,7 +144,7 @@ namespace Business.DeviceInfors.PLC
                                 OnFlowMessage(this, new MsgEventArgs("【" + lastMeasureItem.FlowStep.FlowStepName + "】执行失败"));
                                 break;
                             }
-                            OnFlowState(lastMeasureItem.FlowStep.FlowStepName, ++nextIndex, extral, FlowState.Over);
+                            OnFlowState(lastMeasureItem.FlowStep.FlowStepName, nextIndex, extral, FlowState.Over);
                             lastMeasureArray = MeasureFlowSet.GetInstance().GetNextMeasureFlow(lastMeasureItem.MeasureOrderIndex);
                         }
                         else

@@ -123,6 +123,7 @@ namespace Business.DeviceInfors.PLC
                 else
                 {
                     OnFlowMessage(this, new MsgEventArgs("指令初始化失败"));
+                    this.isRun = false;
                 }
                 return false;
             }

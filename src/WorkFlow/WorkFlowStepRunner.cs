@@ -43,7 +43,7 @@ namespace Business.DeviceInfors.PLC
         #region Override
         public override WorkFlowBase Copy()
         {
-            return new WorkFlowStepRunner() { _RunStep = this._RunStep };
+            return new WorkFlowStepRunner() { RunStep = this._RunStep };
         }
         public override bool SetRun()
         {

@@ -100,6 +100,7 @@ namespace Business.DeviceInfors.PLC
                 else
                 {
                     OnFlowMessage(this, new MsgEventArgs("指令初始化失败"));
+                    this.isRun = false;
                 }
                 return false;
             }
